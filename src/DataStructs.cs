@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using System.Data.Objects.DataClasses;
+using System.Data.Entity.Core.Objects.DataClasses;
 using System.Windows;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Data.EntityClient;
-using System.Data.Objects;
-using System.Data.Objects.DataClasses;
+using System.Data.Entity.Core.EntityClient;
+using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Core.Objects.DataClasses;
 using System.Linq;
 using System.Xml.Serialization;
 using System.Diagnostics.CodeAnalysis;
@@ -12,6 +12,8 @@ using Ellemex.Framework.MediaLibrary.Helper;
 using System.Diagnostics;
 using System.Diagnostics.Contracts;
 using System.Data;
+using System.Data.Entity;
+using System.Data.Entity.Core;
 
 namespace Ellemex.Framework.MediaLibrary {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("EdmxTool", "1.0.0.0")]

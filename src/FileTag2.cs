@@ -4,8 +4,8 @@ using System.Linq;
 using System.Text;
 
 using System.Data.SQLite;
-using System.Data.Objects.DataClasses;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects.DataClasses;
+using System.Data.Entity.Core.Objects;
 using System.Globalization;
 using System.Data.Common;
 using System.Data;

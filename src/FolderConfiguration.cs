@@ -3,7 +3,7 @@ namespace Ellemex.Framework.MediaLibrary
     using Ellemex.Framework.SmmContracts.MediaLibrary;
     using System;
     using System.Collections.Generic;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.Objects.DataClasses;
     using System.Linq;
     using System.Runtime.Serialization;
 

@@ -1,8 +1,9 @@
 using System;
 using System.Linq;
 using System.Data;
+using System.Data.Entity;
 using System.Diagnostics.CodeAnalysis;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 
 namespace Ellemex.Framework.MediaLibrary
 {

@@ -3,9 +3,10 @@ namespace Ellemex.Framework.MediaLibrary
     using System;
     using System.Collections.Generic;
     using System.Data;
+    using System.Data.Entity.Core;
     using System.Data.Common;
-    using System.Data.EntityClient;
-    using System.Data.Objects;
+    using System.Data.Entity.Core.EntityClient;
+    using System.Data.Entity.Core.Objects;
     using System.Data.SQLite;
     using System.Diagnostics;
     using System.Diagnostics.CodeAnalysis;

@@ -1,7 +1,7 @@
 namespace Ellemex.Framework.MediaLibrary
 {
     using System.Diagnostics.CodeAnalysis;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.Objects.DataClasses;
     using System.Runtime.Serialization;
     using Ellemex.Framework.MediaLibrary.Helper;
     using System;

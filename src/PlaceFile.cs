@@ -2,7 +2,7 @@ namespace Ellemex.Framework.MediaLibrary
 {
     using System;
     using System.Linq;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.Objects.DataClasses;
     using System.Runtime.Serialization;
     using Ellemex.Framework.MediaLibrary.Helper;
 

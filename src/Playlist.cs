@@ -2,8 +2,8 @@ using Ellemex.Framework.MediaLibrary.Helper;
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using System.Data.Objects;
-using System.Data.Objects.DataClasses;
+using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Core.Objects.DataClasses;
 using System.Linq;
 using System.Runtime.Serialization;
 

@@ -3,7 +3,7 @@ namespace Ellemex.Framework.MediaLibrary
     using System;
     using System.Diagnostics.CodeAnalysis;
     using System.Linq;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.Objects.DataClasses;
     using System.IO;
     using System.Runtime.Serialization;
     using System.Runtime.Serialization.Formatters.Binary;

@@ -1,7 +1,7 @@
 using System;
 
 using System.Linq.Expressions;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 
 namespace Ellemex.Framework.MediaLibrary
 {

@@ -4,7 +4,7 @@ namespace Ellemex.Framework.MediaLibrary
 
     using System;
     using System.CodeDom.Compiler;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.Objects.DataClasses;
     using System.Runtime.Serialization;
     using System.Xml.Serialization;
 

@@ -5,7 +5,7 @@ namespace Ellemex.Framework.MediaLibrary.FolderManagement
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Collections.Specialized;
-    using System.Data.Objects;
+    using System.Data.Entity.Core.Objects;
     using System.Diagnostics;
     using System.Diagnostics.CodeAnalysis;
     using System.Linq;
