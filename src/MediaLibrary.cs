@@ -414,7 +414,7 @@ namespace Ellemex.Framework.MediaLibrary
             if (!e.IsDiskFull)
             {
                 var ex = DiskFullHandler.FindException<SQLiteException>(e.Exception);
-                if (ex != null && ex.ErrorCode == SQLiteErrorCode.Full)
+                if (ex != null && ex.ResultCode == SQLiteErrorCode.Full)
                 {
                     e.IsDiskFull = true;
                     e.Path = this.dataStoreFilePath;
@@ -963,7 +963,7 @@ namespace Ellemex.Framework.MediaLibrary
                     var filesDictionary = folder.Files.ToDictionary(
                         file => file.FileName + file.Extension);
 
-                    var localizedFolderName = Helpers.GetLocalizedFolderName(folderPath);
+                    var localizedFolderName = ShellHelper.GetLocalizedFolderName(folderPath);
                     results = mediaItems.Select(item => this.AddFile(folder, item, filesDictionary, localizedFolderName)).Where(
                         file => file != null).ToList();
                 }
@@ -1918,7 +1918,7 @@ namespace Ellemex.Framework.MediaLibrary
                 cmd.CommandText = "PRAGMA user_version;";
                 using (var reader = cmd.ExecuteReader(CommandBehavior.SingleRow))
                 {
-                    if (reader.HasRows)
+                    if (reader.Read())
                     {
                         // user_version carries only the major part, so for example 2 becomes 2.0.
                         // The Configuration row below supplies the full version, such as 1.14.
@@ -1937,7 +1937,7 @@ namespace Ellemex.Framework.MediaLibrary
                 using (var reader = cmd.ExecuteReader(CommandBehavior.SingleRow))
                 {
                     Version configDataStoreSchemeVersion;
-                    if (reader.HasRows &&
+                    if (reader.Read() &&
                         VersionHelper.TryParse(reader[0] as string, out configDataStoreSchemeVersion))
                     {
                         dataStoreSchemeVersion = configDataStoreSchemeVersion;
