@@ -106,7 +106,7 @@ namespace Ellemex.Framework.MediaLibrary {
                         RemoveEntityFromContextAndCleanupReportedFilesAndLogException(modifications, stateEntry, ex);
                     }
                     catch (SQLiteException sqliteException) {
-                        if (sqliteException.ErrorCode == SQLiteErrorCode.Busy) {
+                        if (sqliteException.ResultCode == SQLiteErrorCode.Busy) {
                             if (!sqliteLockingError) {
                                 stopTime = DateTime.Now.AddMinutes(3);
                                 sqliteLockingError = true;
@@ -421,6 +421,14 @@ namespace Ellemex.Framework.MediaLibrary {
                     this._ShareFile = this.CreateObjectSet<ShareFile>("ShareFile");
                 }
                 return this._ShareFile;
+            }
+        }
+
+        internal IQueryable<PlaylistFileEntry> PlaylistFileEntry {
+            get {
+                return from playlistFile in this.PlaylistFile
+                       join file in this.File on playlistFile.FKFile equals file.PKFile
+                       select new PlaylistFileEntry { PlaylistFile = playlistFile, File = file };
             }
         }
 

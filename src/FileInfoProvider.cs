@@ -1,4 +1,5 @@
 using System;
+using Ellemex.Framework.SmmBasics;
 
 namespace Ellemex.Framework.MediaLibrary
 {

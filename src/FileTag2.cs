@@ -16,7 +16,6 @@ using System.Runtime.Serialization;
 using Ellemex.Framework.SmmContracts;
 using Ellemex.Framework.MediaLibrary.Helper;
 using System.Runtime.InteropServices;
-using Ellemex.Framework.MediaLibrary.Model;
 
 namespace Ellemex.Framework.MediaLibrary
 {    

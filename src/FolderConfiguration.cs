@@ -12,7 +12,7 @@ namespace Ellemex.Framework.MediaLibrary
     [EdmEntityType(NamespaceName = "Model", Name = "FolderConfiguration")]
     internal class FolderConfiguration : EntityBase
     {
-        public static QueryAdapter1<Entities, long, IQueryable<FolderConfiguration>> CompiledFolderConfigurationByDriveKeyQuery;
+        public static QueryAdapter1<Entities, long, IQueryable<FolderConfiguration>> CompiledFolderConfigurationByDriveKeyQuery = new QueryAdapter1<Entities, long, IQueryable<FolderConfiguration>>((entities, key) => entities.FolderConfiguration.Where(item => item.FKDrive == key));
 
         public static readonly MediaKind[] DefaultMediaKinds = new MediaKind[]
                                                                {

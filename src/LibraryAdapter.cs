@@ -88,6 +88,11 @@ namespace Ellemex.Framework.MediaLibrary
 		public event EventHandler<FolderRenameEventArgs> FolderRenamed;
 
 		/// <summary>
+		/// is triggered if a <see cref="File"/> is renamed
+		/// </summary>
+		public event EventHandler<FileRenameEventArgs> FileRenamed;
+
+		/// <summary>
 		/// is triggered if a <see cref="Folder"/> is added or an already added folder modifies its Folder.ExcludeTypes
 		/// renaming is handled by <see cref="FolderRenamed"/>
 		/// </summary>
@@ -453,6 +458,7 @@ namespace Ellemex.Framework.MediaLibrary
 										mediaLibrary.DeviceChanged += mediaLibrary_DeviceChanged;
 										mediaLibrary.FilesChanged += mediaLibrary_FilesChanged;
 										mediaLibrary.FolderRenamed += mediaLibrary_FolderRenamed;
+										mediaLibrary.FileRenamed += mediaLibrary_FileRenamed;
 										mediaLibrary.FolderChanged += mediaLibrary_FolderChanged;
 										mediaLibrary.PlaylistFileChanged += mediaLibrary_PlaylistFileChanged;
 										mediaLibrary.TagsChanged += mediaLibrary_TagsChanged;
@@ -781,6 +787,7 @@ namespace Ellemex.Framework.MediaLibrary
 				mediaLibrary.DeviceChanged -= mediaLibrary_DeviceChanged;
 				mediaLibrary.FilesChanged -= mediaLibrary_FilesChanged;
 				mediaLibrary.FolderRenamed -= mediaLibrary_FolderRenamed;
+				mediaLibrary.FileRenamed -= mediaLibrary_FileRenamed;
 				mediaLibrary.FolderChanged -= mediaLibrary_FolderChanged;
 				mediaLibrary.PlaylistFileChanged -= mediaLibrary_PlaylistFileChanged;
 				mediaLibrary.TagsChanged -= mediaLibrary_TagsChanged;
@@ -977,7 +984,7 @@ namespace Ellemex.Framework.MediaLibrary
 					// The global store is written first. InvalidChangeIndex means nothing was
 					// stored, and in that case the local database is not touched.
 					var storeMetadataChangeIndex = GlobalMetadataProvider.StoreMetadata(objectId, metadataContainer, fileModificationTime.ToUniversalTime(), options);
-					if (storeMetadataChangeIndex != library.GlobalMetadataProvider.InvalidChangeIndex)
+					if (storeMetadataChangeIndex != GlobalMetadataProvider.InvalidChangeIndex)
 					{
 						var name = LibraryPathHelper.GetFileNamePart(fileUri);
 						var ext = LibraryPathHelper.GetExtensionPart(fileUri);
@@ -986,7 +993,7 @@ namespace Ellemex.Framework.MediaLibrary
 						var file = (from f in library.Entities.File
 								   from folder in library.Entities.Folder
 									where folder.MediaObjectFolderId == objectId.FolderId
-									&& f.FileName == name && f.Extension == ext && f.Folder.Id == folder.Id
+									&& f.FileName == name && f.Extension == ext && f.FKFolder == folder.PKFolder
 									select f).FirstOrDefault();
 
 						// A file unknown to the library keeps the global change, but no change
@@ -1026,14 +1033,14 @@ namespace Ellemex.Framework.MediaLibrary
 				// The modification time is passed as given, unlike WriteBackMetadata, which
 				// converts it to UTC first.
 				var deletePropsChangeIndex = GlobalMetadataProvider.DeleteMetadataProperties(objectId, properties, fileModificationTime, GmdpStoreOptions.All);
-				if (deletePropsChangeIndex != library.GlobalMetadataProvider.InvalidChangeIndex)
+				if (deletePropsChangeIndex != GlobalMetadataProvider.InvalidChangeIndex)
 				{
 					var name = LibraryPathHelper.GetFileNamePart(fileUri);
 					var ext = LibraryPathHelper.GetExtensionPart(fileUri);
 					var file = (from f in library.Entities.File
 							   from folder in library.Entities.Folder
 								where folder.MediaObjectFolderId == objectId.FolderId
-								&& f.FileName == name && f.Extension == ext && f.Folder.Id == folder.Id
+								&& f.FileName == name && f.Extension == ext && f.FKFolder == folder.PKFolder
 								select f).FirstOrDefault();
 
 					if (file == null)
@@ -1452,6 +1459,11 @@ namespace Ellemex.Framework.MediaLibrary
 		void mediaLibrary_FolderRenamed(object sender, FolderRenameEventArgs e)
 		{
 			CallHandler(FolderRenamed, sender, e);
+		}
+
+		void mediaLibrary_FileRenamed(object sender, FileRenameEventArgs e)
+		{
+			CallHandler(FileRenamed, sender, e);
 		}
 
 		[System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0", Justification = "Database thread shuts down. With the reinitialization of this object, events could leak after a new dispatcher thread is instantiated. We take care they are removed then. (Regardless of whether the reinitialization is triggered by a database recovery attempt or some other event, see FW-465).")]

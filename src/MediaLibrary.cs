@@ -26,7 +26,6 @@ namespace Ellemex.Framework.MediaLibrary
     using Ellemex.Framework.SmmBasics.Extensions;
     using Ellemex.Framework.SmmContracts;
     using Ellemex.Framework.SmmContracts.MediaLibrary;
-    using Ellemex.Framework.Toolkit.ShellLib;
 
     [SuppressMessage("Microsoft.Naming", "CA1724:TypeNamesShouldNotMatchNamespaces", Justification = "Keep for compatibility")]
     [SuppressMessage("Microsoft.Maintainability", "CA1506")]
@@ -267,6 +266,7 @@ namespace Ellemex.Framework.MediaLibrary
             this.libraryFolder = libraryFolder;
             this.fileNamePrefix = fileNamePrefix;
             this.dataStoreFilePath = BuildDatabaseFilePath(libraryFolder, fileNamePrefix);
+            FileChangeCompressor.CreateInstance(libraryAdapter);
             this.InitDatabase(needUpdateDrives);
             if ((this.SupportedFeatures & LibraryFeatures.FileScanner) != 0)
             {

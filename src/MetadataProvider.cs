@@ -5,7 +5,6 @@ using System.Linq;
 using System.Resources;
 using System.Windows;
 using System.Windows.Threading;
-using Ellemex.Framework.MediaLibrary.Resources;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts;
 using Ellemex.Framework.SmmContracts.MediaLibrary;

@@ -7,9 +7,8 @@ using System.Data.Entity.Core.Objects;
 using System.Diagnostics;
 using System.Diagnostics.Contracts;
 using Ellemex.Framework.MediaLibrary.Helper;
-using Ellemex.Framework.MediaLibrary.Statistics;
-using Nfx.SmmBasics;
-using Nfx.SmmBasics.Extensions;
+using Ellemex.Framework.SmmBasics;
+using Ellemex.Framework.SmmBasics.Extensions;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Ellemex.Framework.MediaLibrary {

@@ -162,11 +162,11 @@ namespace Ellemex.Framework.MediaLibrary
             }
         }
 
-        static QueryAdapter1<Entities, long, IQueryable<PlaylistFileEntry>> PlaylistFileEntryByPlaylistKeyQuery = QueryAdapter1.Create((Entities context, long pkPlaylist) =>
+        static QueryAdapter1<Entities, long, IQueryable<PlaylistFileEntry>> PlaylistFileEntryByPlaylistKeyQuery = new QueryAdapter1<Entities, long, IQueryable<PlaylistFileEntry>>((Entities context, long pkPlaylist) =>
             from pairs in context.PlaylistFileEntry
             where pairs.PlaylistFile.FKPlaylist == pkPlaylist
             select pairs);
-        static QueryAdapter1<Entities, long, IQueryable<Playlist>> PlaylistByKeyQuery = QueryAdapter1.Create((Entities context, long pkPlaylist) =>
+        static QueryAdapter1<Entities, long, IQueryable<Playlist>> PlaylistByKeyQuery = new QueryAdapter1<Entities, long, IQueryable<Playlist>>((Entities context, long pkPlaylist) =>
             from playlists in context.Playlist
             where playlists.PKPlaylist == pkPlaylist
             select playlists);
@@ -197,7 +197,7 @@ namespace Ellemex.Framework.MediaLibrary
             if (playlist.PlaylistType == PlaylistType.AlbumList)
             {
                 var fileList = context.File.Where((f) => f.PKFile == playlistFile.FKFile).ToList();
-                var tagNameList = context.Tag.Where(tag => tag.TagName == playlist.Name && tag.TagType == (int)TagType.UserAlbumTag).Select(tag => tag.TagName).ToList();
+                var tagNameList = context.Tag.Where(tag => tag.TagName == playlist.Name && tag.TagType == (int)TagTypeValue.UserAlbumTag).Select(tag => tag.TagName).ToList();
                 Tag.AddTagsToFiles(context.MediaLibrary, fileList, tagNameList, TagTypeValue.UserAlbumTag);
             }
             return playlistFile;

@@ -39,5 +39,10 @@ namespace Ellemex.Framework.MediaLibrary
         ///   User Group Album For Video Album
         /// </summary>
         VideoAlbumList = 6,
+
+        /// <summary>
+        ///   An album list whose album spans several records (discs).
+        /// </summary>
+        MultiRecordAlbumList = 7,
     }
 }

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Ellemex.Framework.MediaLibrary.Extensions;
 using Ellemex.Framework.MediaLibrary.Helper;
-using Ellemex.Framework.SmmBasics.Traits;
 using Task = Ellemex.Framework.SmmBasics.Task;
 using TaskPriority = Ellemex.Framework.SmmBasics.TaskPriority;
 

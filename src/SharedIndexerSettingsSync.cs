@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Ellemex.Framework.MediaLibrary.Entities;
 using Ellemex.Framework.MediaLibrary.FolderManagement;
 using Ellemex.Framework.MediaLibrary.Helper;
 using Ellemex.Framework.SmmContracts;
@@ -134,11 +133,11 @@ namespace Ellemex.Framework.MediaLibrary
                 .DataChanged += SharedIndexerSettings_DataChanged;
 
             // React on internal changes.
-            if ((mediaLibrary.SupportedFeatures & SupportedMediaLibraryFeature.SynchronizableFileScannerSettings) > 0) {
+            if ((mediaLibrary.SupportedFeatures & LibraryFeatures.SynchronizableFileScannerSettings) > 0) {
                 mediaLibrary.FileScannerSettingsChanged += new EventHandler<EventArgs>(mediaLibrary_FileScannerSettingsChanged);
             }
 
-            if ((mediaLibrary.SupportedFeatures & SupportedMediaLibraryFeature.SynchronizableFolders) > 0) {
+            if ((mediaLibrary.SupportedFeatures & LibraryFeatures.SynchronizableFolders) > 0) {
                 mediaLibrary.IndexedFoldersChanged += new EventHandler<IndexedFoldersChangedEventArgs>(IndexedFolders_IndexedFoldersChanged);
             }
         }
@@ -155,7 +154,7 @@ namespace Ellemex.Framework.MediaLibrary
         private void UpdateAllFromSharedSettings()
         {
             UpdateInternalFolderListFromSharedSettings();
-            if ((mediaLibrary.SupportedFeatures & SupportedMediaLibraryFeature.SynchronizableFileScannerSettings) > 0){
+            if ((mediaLibrary.SupportedFeatures & LibraryFeatures.SynchronizableFileScannerSettings) > 0){
                 UpdateInternalFileScannerSettingsFromSharedSettings();
             }
         }
@@ -163,7 +162,7 @@ namespace Ellemex.Framework.MediaLibrary
         private void ExportInternalSettings()
         {
             UpdateSharedFolderListFromInternalList();
-            if ((mediaLibrary.SupportedFeatures & SupportedMediaLibraryFeature.SynchronizableFileScannerSettings) > 0) {
+            if ((mediaLibrary.SupportedFeatures & LibraryFeatures.SynchronizableFileScannerSettings) > 0) {
                 UpdateSharedFileScannerSettingsFromInternalSettings();
             }
         }

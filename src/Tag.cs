@@ -25,9 +25,7 @@ using System.Runtime.Versioning;
 using System.Text;
 using System.Windows.Threading;
 
-using Ellemex.Framework.MediaHome.Wpf;
 using Ellemex.Framework.MediaLibrary.Helper;
-using Ellemex.Framework.Oops;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts;
 using PropertyChangedEventHandler = System.ComponentModel.PropertyChangedEventHandler;
@@ -134,7 +132,7 @@ namespace Ellemex.Framework.MediaLibrary {
             if (mediaLibrary == null) throw new ArgumentNullException("mediaLibrary");
             var items = from tag in mediaLibrary.Entities.Tag
                         from fileTag2 in mediaLibrary.Entities.FileTag2
-                        where tag.PKTag == fileTag2.PrimaryKey && fileTag2.KeyType == FileTagType.Tag
+                        where tag.PKTag == fileTag2.PrimaryKey && fileTag2.KeyType == (byte)FileTagType.Tag
                         select new { tag, fileTag2.KeyNumber };
             foreach (var item in items) {
                 item.tag.TagOccurrence = item.KeyNumber;
@@ -307,10 +305,10 @@ namespace Ellemex.Framework.MediaLibrary {
 
                 //获取先前的FileTag2记录
                 var fileTagQuery = ml.Entities.FileTag2
-                    .Where(fileTag2 => (allFileKeys.Contains(fileTag2.PrimaryKey) && fileTag2.KeyType == FileTagType.File) || (allTagKeys.Contains(fileTag2.PrimaryKey) && fileTag2.KeyType == FileTagType.Tag))
+                    .Where(fileTag2 => (allFileKeys.Contains(fileTag2.PrimaryKey) && fileTag2.KeyType == (byte)FileTagType.File) || (allTagKeys.Contains(fileTag2.PrimaryKey) && fileTag2.KeyType == (byte)FileTagType.Tag))
                     .OrderBy(fileTag2 => fileTag2.PrimaryKey);
-                List<FileTag2> allFileTag2s = fileTagQuery.Where(ft => ft.KeyType == FileTagType.File).ToList();
-                List<FileTag2> tagTables = fileTagQuery.Where(ft => ft.KeyType == FileTagType.Tag).ToList();
+                List<FileTag2> allFileTag2s = fileTagQuery.Where(ft => ft.KeyType == (byte)FileTagType.File).ToList();
+                List<FileTag2> tagTables = fileTagQuery.Where(ft => ft.KeyType == (byte)FileTagType.Tag).ToList();
                 //逐个化设置
                 var fileEnumerator = files.GetEnumerator();
                 var userTagNameEnumerator = userTagNames.GetEnumerator();
@@ -367,7 +365,7 @@ namespace Ellemex.Framework.MediaLibrary {
             //查询所有文件标签关系
             var items = (from fileTag2 in ml.Entities.FileTag2
                          from tag in ml.Entities.Tag
-                         where tagKeysDel.Contains(tag.PKTag) && fileTag2.PrimaryKey == tag.PKTag && fileTag2.KeyType == FileTagType.Tag
+                         where tagKeysDel.Contains(tag.PKTag) && fileTag2.PrimaryKey == tag.PKTag && fileTag2.KeyType == (byte)FileTagType.Tag
                          orderby tag.PKTag
                          select new { fileTag2 = fileTag2, tag = tag }).ToList();
             //遍历每个标签，删除与到达文件的映射， 同时一旦发现某标签已经没有对应的文件，则删除该标签

@@ -54,5 +54,11 @@ namespace Ellemex.Framework.MediaLibrary
 		/// Thumbnail extraction has been failed because uri was not correct
 		/// </summary>
 		ExtractionFailedCannotFindUri = 11,
+
+		/// <summary>
+		/// Thumbnail is stored in smm, whose thumbnail database has since been repaired, so the
+		/// thumbnail must be extracted again (the stored number of HasThumbnailInSmm)
+		/// </summary>
+		OutdatedThumbnailMediaLibraryState = HasThumbnailInSmm,
 	}
 }

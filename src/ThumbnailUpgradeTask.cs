@@ -51,13 +51,13 @@ namespace Ellemex.Framework.MediaLibrary
         /// handled is enough to resume the scan.
         /// </summary>
         private static QueryAdapter1<Entities, long, IQueryable<FileEntity>> FileByPrimaryKeys =
-            CompiledQuery.Compile<Entities, long, IQueryable<FileEntity>>((c, key) => {
-                return from f in c.File
+            new QueryAdapter1<Entities, long, IQueryable<FileEntity>>((c, key) =>
+                       from f in c.File
                        from fd in c.Folder
-                       where (f.FKFolder == fd.PKFolder) && (f.PKFile > key)
+                       from d in c.Drive
+                       where (f.FKFolder == fd.PKFolder) && (fd.FKDrive == d.PKDrive) && (f.PKFile > key)
                        orderby f.PKFile
-                       select new FileEntity { File = f, FolderId = fd.MediaObjectFolderId, VolumeId = fd.VolumeId, folderName = fd.FolderName};
-            });
+                       select new FileEntity { File = f, FolderId = fd.MediaObjectFolderId, VolumeId = d.VolumeId, folderName = fd.FolderName});
         #endregion
 
         internal ThumbnailUpgradeTask(IGlobalStreamThumbnailProvider newProvider, IGlobalThumbnailProvider oldProvider, LibraryAdapter adapter)
@@ -105,7 +105,7 @@ namespace Ellemex.Framework.MediaLibrary
                     isContinue = false;
                     return;
                 }
-                var entities = FileByPrimaryKeys(mediaLibrary.Entities, startPkFile).Take(step).ToList();
+                var entities = FileByPrimaryKeys.Invoke(mediaLibrary.Entities, startPkFile).Take(step).ToList();
                 // An empty batch means all files past startPkFile have been handled.
                 if (entities == null || !entities.Any())
                 {

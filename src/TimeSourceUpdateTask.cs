@@ -40,7 +40,7 @@ namespace Ellemex.Framework.MediaLibrary {
 
         /// <summary>
         /// Order matters: index 0 is only used to detect movies, and indexes 1 and up map onto
-        /// consecutive TimeSourceKind values starting at SmmExif.
+        /// consecutive ItemCreateTimeSource values starting at ExifDateTimeOriginal.
         /// </summary>
         private static Ellemex.Framework.SmmContracts.IPropertyKey[] takenTimeKeys = new Ellemex.Framework.SmmContracts.IPropertyKey[] {
                             PropertyKeyFactory.Create(PredefinedPropertyKey.MediaObjectTakenTime),
@@ -68,7 +68,7 @@ namespace Ellemex.Framework.MediaLibrary {
 
                     var fileQuery = from file in mediaLibrary.Entities.File
                                     from folder in mediaLibrary.Entities.Folder
-                                    where (file.ItemCreationTimeSource == (byte)TimeSourceKind.None) &&
+                                    where (file.ItemCreationTimeSource == (byte)ItemCreateTimeSource.None) &&
                                     (file.FKFolder == folder.PKFolder) && (file.PKFile > startKey)
                                     orderby file.PKFile
                                     select new { file, folder.MediaObjectFolderId };
@@ -134,23 +134,23 @@ namespace Ellemex.Framework.MediaLibrary {
 							{
 								if (md.GeneralMetadata.HasProperty(takenTimeKeys[j]) && md.GeneralMetadata.GetTimestamp(takenTimeKeys[j]) != DateTime.MinValue)
 								{
-									// For example j = 2 (DateTimeOriginal) gives SmmExif + 1.
-									file.ItemCreationTimeSource = (byte)(TimeSourceKind.SmmExif + j - 1);
+									// For example j = 2 (DateTimeOriginal) gives ExifDateTimeOriginal + 1.
+									file.ItemCreationTimeSource = (byte)(ItemCreateTimeSource.ExifDateTimeOriginal + j - 1);
 									break;
 								}
 							}
 						}
-						if (file.ItemCreationTimeSource == (byte)TimeSourceKind.None)
+						if (file.ItemCreationTimeSource == (byte)ItemCreateTimeSource.None)
 						{
 							// The earlier of the two file system dates is used; on equal times the
 							// modification time wins.
 							if (file.FileCreationTime < file.FileModificationTime)
 							{
-								file.ItemCreationTimeSource = (byte)TimeSourceKind.WindowsFileCreationTime;
+								file.ItemCreationTimeSource = (byte)ItemCreateTimeSource.CreationTime;
 							}
 							else
 							{
-								file.ItemCreationTimeSource = (byte)TimeSourceKind.WindowsFileModificationTime;
+								file.ItemCreationTimeSource = (byte)ItemCreateTimeSource.ModificationTime;
 							}
 						}
 					}

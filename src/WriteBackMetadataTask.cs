@@ -114,9 +114,9 @@ namespace Ellemex.Framework.MediaLibrary
         // query funcs
 
         private static QueryAdapter2<Entities, long, long, IQueryable<File>> FilesQuery =
-        DbQuery2.Create((Entities entities, long start, long end) =>
+        new QueryAdapter2<Entities, long, long, IQueryable<File>>((Entities entities, long start, long end) =>
         from x in entities.File
-        where x.PKFile >= start && x.PKFile <= end && (x.State & (uint)(FileStates.MetadataNeedWriteBack) ) == (uint)(FileStates.MetadataNeedWriteBack)
+        where x.PKFile >= start && x.PKFile <= end && (x.StateInternal & (int)(FileStates.MetadataNeedWriteBack) ) == (int)(FileStates.MetadataNeedWriteBack)
         select x);
         /// <summary>
         /// Width of the PKFile window scanned per CreateTask call; the window is inclusive at both
@@ -189,14 +189,14 @@ namespace Ellemex.Framework.MediaLibrary
         }
 
         private static QueryAdapter2<Entities, long, long, IQueryable<FileTag2>> FileTagsQuery =
-                DbQuery2.Create((Entities entities, long start, long end) =>
+                new QueryAdapter2<Entities, long, long, IQueryable<FileTag2>>((Entities entities, long start, long end) =>
                 from x in entities.FileTag2
                 where x.PrimaryKey >= start && x.PrimaryKey <= end
                 orderby x.PrimaryKey ascending
                 select x);
 
         private static QueryAdapter2<Entities, long, long, IQueryable<Tag>> TagsQuery =
-                DbQuery2.Create((Entities entities, long startTagId, long endTagId) =>
+                new QueryAdapter2<Entities, long, long, IQueryable<Tag>>((Entities entities, long startTagId, long endTagId) =>
                 from x in entities.Tag
                 where x.PKTag >= startTagId && x.PKTag <= endTagId
                 orderby x.PKTag ascending

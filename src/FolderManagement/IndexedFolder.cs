@@ -393,7 +393,7 @@ namespace Ellemex.Framework.MediaLibrary.FolderManagement
 
             // The view is re-read from the store so that the counts reflect files indexed since
             // the last query.
-            mediaLibrary.Entities.Refresh(System.Data.Objects.RefreshMode.StoreWins, mediaLibrary.Entities.FileGroupedByMediaKindView);
+            mediaLibrary.Entities.Refresh(System.Data.Entity.Core.Objects.RefreshMode.StoreWins, mediaLibrary.Entities.FileGroupedByMediaKindView);
 
             // Matching by prefix includes all subfolders, so a folder name needs its trailing
             // separator to avoid matching sibling names with the same start.

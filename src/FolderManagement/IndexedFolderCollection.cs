@@ -273,7 +273,7 @@ namespace Ellemex.Framework.MediaLibrary.FolderManagement
             {
                 // The database is written before listeners are told, so a handler reading the
                 // database sees the new rows.
-                this.mediaLibrary.Save(doNotPropagateEvents: true);
+                this.mediaLibrary.SaveNotReport();
                 UpdateFolderConfiguration(newIndexedFolders);
                 var handler = this.IndexedFoldersChanged;
                 if (handler != null)

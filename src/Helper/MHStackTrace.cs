@@ -112,7 +112,7 @@ namespace Ellemex.Framework.MediaLibrary.Helper {
           // cleanup, so the folder is scanned at most once every 15 days.
           string fullfile = filePath + "LogName.log";
 
-          if (File.Exists(fullfile)) {
+          if (System.IO.File.Exists(fullfile)) {
             DateTime created = System.IO.File.GetCreationTime(fullfile);
             TimeSpan ts = new TimeSpan(15, 0, 0, 0, 0);
             

@@ -1,9 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Controls;
 
-using PInvoke;
 
 using EnumeratorExtensions = Ellemex.Framework.MediaLibrary.Extensions.EnumeratorExtensions;
 using Microsoft.WindowsAPICodePack.Shell;

@@ -1,0 +1,2 @@
+PRAGMA user_version = 1;
+UPDATE Configuration SET Value = '1.6' WHERE Key = 'Database.Version.Version';
