@@ -83,7 +83,7 @@ namespace Ellemex.Framework.MediaLibrary.Helper {
       // and only reach the diagnostics trace.
       try {
         string path = MediaLibrary.DefaultLibraryFolder;
-        path = Path.Combine(path, @"MHLog\");
+        path = Path.Combine(path, "MHLog") + Path.DirectorySeparatorChar;
 
         if (!Directory.Exists(path)) {
           Directory.CreateDirectory(path);

@@ -68,12 +68,12 @@ namespace Ellemex.Framework.MediaLibrary.Helper {
       }
 
       try {     
-        pidl = ShellHelper.NativeMethods.ILCreateFromPath(folderPath);
+        pidl = Environment.OSVersion.Platform == PlatformID.Win32NT ? ShellHelper.NativeMethods.ILCreateFromPath(folderPath) : IntPtr.Zero;
         if (pidl != IntPtr.Zero) {
           return GetDisplayNameFromPidl(pidl);
         }
         
-        // When the shell cannot resolve the path, the plain last segment is used instead, e.g.
+        // When the shell cannot resolve the path (or there is no shell), the plain last segment is used instead, e.g.
         // "C:\Users\Music\" gives "Music".
         return Path.GetFileName(folderPath.TrimEnd(Path.DirectorySeparatorChar));
       }
