@@ -177,7 +177,8 @@ namespace Ellemex.Framework.MediaLibrary
             internal void AddStartEndPairFromSingles(long start, long end)
             {
                 AdjacencyInfo adjacencyInfoStart = GetAdjacency(start);
-                AdjacencyInfo adjacencyInfoEnd = GetAdjacency(end);
+                // The last index of the new range is at the front of a range that begins at end.
+                AdjacencyInfo adjacencyInfoEnd = GetAdjacency(end - 1);
                 if (adjacencyInfoStart.adjacency == Adjacency.None && adjacencyInfoEnd.adjacency == Adjacency.None)
                 {
                     startEnd[start] = end;
@@ -189,10 +190,12 @@ namespace Ellemex.Framework.MediaLibrary
                 else if (adjacencyInfoStart.adjacency == Adjacency.None && adjacencyInfoEnd.adjacency == Adjacency.IndexIsAtFront)
                 {
                     startEnd[start] = startEnd[adjacencyInfoEnd.startOfPairAtBackOfIndex];
+                    startEnd.Remove(adjacencyInfoEnd.startOfPairAtBackOfIndex);
                 }
                 else if (adjacencyInfoStart.adjacency == Adjacency.IndexIsAtBack && adjacencyInfoEnd.adjacency == Adjacency.IndexIsAtFront)
                 {
                     startEnd[adjacencyInfoStart.startOfPairInFrontOfIndex] = startEnd[adjacencyInfoEnd.startOfPairAtBackOfIndex];
+                    startEnd.Remove(adjacencyInfoEnd.startOfPairAtBackOfIndex);
                 }
                 else
                 {
@@ -326,6 +329,19 @@ namespace Ellemex.Framework.MediaLibrary
                 else
                 {
                     singleIndexes.Add(index);
+                }
+            }
+            else
+            {
+                // A range grown by the index may now touch a single: range 5-7 and single 3 plus 4
+                // become the range 3-7.
+                if (singleIndexes.Remove(index - 1))
+                {
+                    startEndPairs.Add(index - 1);
+                }
+                if (singleIndexes.Remove(index + 1))
+                {
+                    startEndPairs.Add(index + 1);
                 }
             }
         }

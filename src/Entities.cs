@@ -81,6 +81,7 @@ namespace Ellemex.Framework.MediaLibrary {
                 var stopTime = DateTime.Now;
                 var sqliteLockingError = false;
                 var changesCount = stateEntries.Count();
+                SQLiteException sqliteException;
                 while (sqliteLockingError || changesCount > 0) {
                     if (!sqliteLockingError) changesCount--;
 
@@ -105,7 +106,7 @@ namespace Ellemex.Framework.MediaLibrary {
                         //We need to remove the entry here or we will not make any progress.
                         RemoveEntityFromContextAndCleanupReportedFilesAndLogException(modifications, stateEntry, ex);
                     }
-                    catch (SQLiteException sqliteException) {
+                    catch (Exception exception) when ((sqliteException = exception.FindException<SQLiteException>()) != null) {
                         if (sqliteException.ResultCode == SQLiteErrorCode.Busy) {
                             if (!sqliteLockingError) {
                                 stopTime = DateTime.Now.AddMinutes(3);

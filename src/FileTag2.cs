@@ -1122,7 +1122,7 @@ namespace Ellemex.Framework.MediaLibrary
             if (context == null)
                 throw new ArgumentNullException("context");
 
-            var totalCount = context.FileTag2.Where(ft => ft.KeyType == (byte)FileTagType.Tag).Sum(ft => ft.KeyNumber);
+            var totalCount = context.FileTag2.Where(ft => ft.KeyType == (byte)FileTagType.Tag).Sum(ft => (int?)ft.KeyNumber) ?? 0;
             return totalCount;
         }
 

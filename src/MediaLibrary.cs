@@ -799,9 +799,9 @@ namespace Ellemex.Framework.MediaLibrary
 
             var sb = new StringBuilder(guid);
             // Inserting at index 2 before index 1 keeps the second index valid. For example, a
-            // guid of "abcdef" with extension "jpg" gives "a\b\cdef.jpg" under the root folder.
-            sb.Insert(2, '\\');
-            sb.Insert(1, '\\');
+            // guid of "abcdef" with extension "jpg" gives "a\b\cdef.jpg" (on Windows) under the root folder.
+            sb.Insert(2, Path.DirectorySeparatorChar);
+            sb.Insert(1, Path.DirectorySeparatorChar);
             sb.Append(".");
             sb.Append(extension);
             return Path.Combine(rootFolder, sb.ToString());
@@ -1082,7 +1082,6 @@ namespace Ellemex.Framework.MediaLibrary
             ThreadPool.QueueUserWorkItem(
                 a =>
                 {
-                    Thread.CurrentThread.Name = "ML.TryFromDriveName";
                     // Per-drive checks hold the same counter, so a new UpdateNetworkDrives run is
                     // skipped while any check is still pending.
                     Interlocked.Increment(ref this.updateNetworkDrivesThreads);
@@ -1155,7 +1154,6 @@ namespace Ellemex.Framework.MediaLibrary
                     ThreadPool.QueueUserWorkItem(
                         a =>
                             {
-                                Thread.CurrentThread.Name = "ML.BeginUpdateNetworkDrives";
                                 foreach (var drive in networkDrives)
                                 {
                                     var volumeDescriptor = VolumeDescriptor.Deserialize(drive.VolumeId);

@@ -211,7 +211,7 @@ namespace Ellemex.Framework.MediaLibrary
                     thumbnailMaxSizeVideoItem = mediaLibrary.FileScannerSettings.SmallVideoSize;
                 }
 
-                FileScannerSettings settings = new FileScannerSettings(thumbnailMaxSizeImageItem, thumbnailMaxSizeAudioItem, thumbnailMaxSizeVideoItem, false);
+                FileScannerSettings settings = new FileScannerSettings(thumbnailMaxSizeImageItem, thumbnailMaxSizeAudioItem, thumbnailMaxSizeVideoItem, mediaLibrary.SharedIndexedFolderSettings.IncludeWindowsLibrary);
                 mediaLibrary.FileScannerSettings = settings;
                 // Recording the version here keeps InitializeIfNecessary from importing the same
                 // data again on the next start.

@@ -248,8 +248,8 @@ namespace Ellemex.Framework.MediaLibrary
                             var newExtension = LibraryPathHelper.GetExtensionPart(aliaslocation);
                             if (!isPlainName)
                             {
-                                newBaseNameWithoutExtension = MediaPath.EscapePath(file.FileName);
-                                newExtension = MediaPath.EscapePath(file.Extension);
+                                newBaseNameWithoutExtension = MediaPath.EscapePath(newBaseNameWithoutExtension);
+                                newExtension = MediaPath.EscapePath(newExtension);
                             }
                             var sameFile = FileQuery.Invoke(mediaLibrary.Entities, newFolderId, newBaseNameWithoutExtension, newExtension).FirstOrDefault();
                             // A move is skipped when a file of the same name already exists in the

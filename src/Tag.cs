@@ -53,6 +53,7 @@ namespace Ellemex.Framework.MediaLibrary {
             }
             //No valid tag names
             if (!tagNames.Any()) return tags;
+            tagNames = tagNames.Distinct();
             mediaLibrary.VerifyAccess();
             List<Tag> srcTags = new List<Tag>(tagTypeQuery.Invoke(mediaLibrary.Entities, tagType));
             srcTags.Sort(TagComparer.Instance);
@@ -70,7 +71,7 @@ namespace Ellemex.Framework.MediaLibrary {
                 }
             }
             if (isAdd) mediaLibrary.SaveAndStartWriteBack(StartWriteBack.No);
-            tags.OrderBy(tag => tag.PKTag);
+            tags = tags.OrderBy(tag => tag.PKTag).ToList();
             return tags;
         }
 
@@ -151,7 +152,7 @@ namespace Ellemex.Framework.MediaLibrary {
                     ++i;
                 }
             }
-            return builder.ToString();
+            return builder.ToString().Trim();
         }
 
         public static Tag CreateTag(string tagName, TagTypeValue tagType) {
@@ -314,8 +315,7 @@ namespace Ellemex.Framework.MediaLibrary {
                 var userTagNameEnumerator = userTagNames.GetEnumerator();
                 var folderTagNameEnumerator = folderTagNames.GetEnumerator();
                 //标记需要删除的标签
-                int[] tagKeysDel = null;
-                List<int> keyChangedFiles = new List<int>();
+                List<KeyValuePair<int, int[]>> keyChangedFiles = new List<KeyValuePair<int, int[]>>();
                 while (fileEnumerator.MoveNext() && userTagNameEnumerator.MoveNext() && folderTagNameEnumerator.MoveNext()) {
                     File file = fileEnumerator.Current;
                     int index = 0;
@@ -324,7 +324,7 @@ namespace Ellemex.Framework.MediaLibrary {
                     var tagPrimaryKeyList = GetTagKeys(userTagNameEnumerator.Current, tagStorageDict);
                     tagPrimaryKeyList.AddRange(GetTagKeys(folderTagNameEnumerator.Current, folderTagStorageDict));
 
-                    var tagPrimaryKeys = tagPrimaryKeyList.Select(key => (int)key).OrderBy(k => k).ToArray();
+                    var tagPrimaryKeys = tagPrimaryKeyList.Select(key => (int)key).Distinct().OrderBy(k => k).ToArray();
                     int[] otherTagKeys = null;
                     if (fileTag == null) {
                         //未添加过
@@ -334,12 +334,14 @@ namespace Ellemex.Framework.MediaLibrary {
                     else {
                         if (fileTag.KeyNumber > 0) {
                             //获取有没有需要删除的标签
-                            otherTagKeys = FileTag2.GetAllPrimaryKeyFromBinary(fileTag.KeyList, fileTag.KeyNumber);
-                            otherTagKeys = GetKeyUnqiue(otherTagKeys, tagPrimaryKeys);
+                            int[] fileTagKeys = FileTag2.GetAllPrimaryKeyFromBinary(fileTag.KeyList, fileTag.KeyNumber);
+                            IEnumerable<long> otherKeys = GetKeyUnqiue(fileTagKeys, tagPrimaryKeys).Select(key => (long)key);
+                            //only user and folder tags are replaced, the file keeps its other tags
+                            otherTagKeys = (from tag in ml.Entities.Tag where (tag.TagType == (int)TagTypeValue.UserTag || tag.TagType == (int)TagTypeValue.FolderTag) && otherKeys.Contains(tag.PKTag) orderby tag.PKTag select tag.PKTag).Select(k => (int)k).ToArray();
+                            FileTag2.AddPrimaryKeys(ref tagPrimaryKeys, GetKeyUnqiue(fileTagKeys, otherTagKeys));
                             if ((otherTagKeys != null) && (otherTagKeys.Length > 0)) {
-                                //合并需要删除的标签
-                                FileTag2.AddPrimaryKeys(ref tagKeysDel, otherTagKeys);
-                                keyChangedFiles.Add((int)file.PKFile);
+                                //the tags this file drops, removed from those tags after the loop
+                                keyChangedFiles.Add(new KeyValuePair<int, int[]>((int)file.PKFile, otherTagKeys));
                             }
                         }
                         fileTag.KeyNumber = FileTag2.SetPrimaryKeyList(fileTag, tagPrimaryKeys);
@@ -348,10 +350,9 @@ namespace Ellemex.Framework.MediaLibrary {
                     AddFileKeyIntoTags(ml, file.PKFile, folderTagNameEnumerator.Current, tagTables, folderTagStorageDict);
 
                 }
-                if ((keyChangedFiles != null) && (keyChangedFiles.Count > 0)) {
-                    keyChangedFiles.Sort();
+                foreach (var keyChangedFile in keyChangedFiles) {
                     //删除关联的标签
-                    RemoveTags(ml, tagKeysDel.Select(k => (long)k).ToArray(), keyChangedFiles.ToArray());
+                    RemoveTags(ml, keyChangedFile.Value.Select(k => (long)k).ToArray(), new int[] { keyChangedFile.Key });
                 }
 
                 ml.SaveAndStartWriteBack(startWriteBack);

@@ -101,7 +101,14 @@ namespace Ellemex.Framework.MediaLibrary
 
             if (files.Any())
             {
-                SetFilesState(library, files.Values);
+                // Marked at once: the steps below run now on the library's thread, so the queued
+                // marking of SetFilesState would come after them and leave the flag set.
+                foreach (var pending in files.Values)
+                {
+                    pending.IsMetadataWritingBack = true;
+                    pending.IsFileBackedUp = false;
+                }
+                library.SaveNotReport();
 
                 var task = new WriteBackMetadataTask(library, files.Values, true);
                 // for immediate execution for editing mode, we use sub method to shorten execution time.
@@ -191,7 +198,7 @@ namespace Ellemex.Framework.MediaLibrary
         private static QueryAdapter2<Entities, long, long, IQueryable<FileTag2>> FileTagsQuery =
                 new QueryAdapter2<Entities, long, long, IQueryable<FileTag2>>((Entities entities, long start, long end) =>
                 from x in entities.FileTag2
-                where x.PrimaryKey >= start && x.PrimaryKey <= end
+                where x.KeyType == (byte)FileTagType.File && x.PrimaryKey >= start && x.PrimaryKey <= end
                 orderby x.PrimaryKey ascending
                 select x);
 
@@ -610,7 +617,7 @@ namespace Ellemex.Framework.MediaLibrary
                         // Walks both sorted lists together, taking the tag key list of a file
                         // whose PKFile equals a FileTag2 primary key; files without a matching row
                         // keep null PrimaryKeys.
-                        while (i <= fileKeysList.Count)
+                        while (i < fileKeysList.Count)
                         {
                             // equal
                             if (fileTagsIt.Current.PrimaryKey == (int)fileKeysList[i].File.PKFile)

@@ -666,7 +666,6 @@ namespace Ellemex.Framework.MediaLibrary.FolderManagement
 
         /// <summary>
         /// Clears the collection.
-        /// This function does not affect database - user needs to call SaveChanges explicitly.
         /// </summary>
         public void Clear()
         {
@@ -678,6 +677,7 @@ namespace Ellemex.Framework.MediaLibrary.FolderManagement
                 item.SaveChanges(this.mediaLibrary);
             }
 
+            this.mediaLibrary.SaveNotReport();
             this.watchedFolders.Clear();
             // This stops the default special folders from being added back after the user has
             // cleared everything.

@@ -92,9 +92,10 @@ namespace Ellemex.Framework.MediaLibrary.Helper
 
         private static bool IsDiskFullException(this IOException exception)
         {
-            // Compares the exception's HResult with a fixed value that this handler treats as disk
-            // full.
-            return ((int)PropertyInfoExceptionHResult.GetValue(exception, null) == -2147024784);
+            // Compares the exception's HResult with ERROR_DISK_FULL; Mono reports a full disk
+            // (ENOSPC) as ERROR_HANDLE_DISK_FULL.
+            var hresult = (int)PropertyInfoExceptionHResult.GetValue(exception, null);
+            return (hresult == -2147024784 || hresult == -2147024857);
         }
 
         private static bool IsDiskFullException(this COMException exception)

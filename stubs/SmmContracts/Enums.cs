@@ -104,8 +104,9 @@ namespace Ellemex.Framework.SmmContracts.MediaLibrary
         Music,
         Picture,
         Video,
-        Audio,
         Pictures,
         Movies,
+        /// <summary>Another name of Music: an item is "audio" where src tells music and video apart.</summary>
+        Audio = Music,
     }
 }

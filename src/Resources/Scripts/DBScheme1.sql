@@ -44,8 +44,15 @@ CREATE TABLE PlaylistFile (
     FKFile integer NOT NULL,
     Position int NOT NULL
 );
+-- Playlist.OnRemoveDependentEntitiesFromContext only detaches a deleted playlist's files: the store removes them.
+CREATE TRIGGER PlaylistDeleted AFTER DELETE ON Playlist
+BEGIN
+    DELETE FROM PlaylistFile WHERE FKPlaylist = old.PKPlaylist;
+END;
+-- A deleted slideshow, place or share leaves its file rows (and a slideshow its Property rows,
+-- scoped by key): their keys are never given out again.
 CREATE TABLE Slideshow (
-    PKSlideshow integer PRIMARY KEY,
+    PKSlideshow integer PRIMARY KEY AUTOINCREMENT,
     Name nvarchar NOT NULL,
     SlideDuration integer,
     VolumeMix int,
@@ -77,6 +84,13 @@ CREATE TABLE FolderConfiguration (
     IsHidden bit,
     MediaKindString nvarchar NOT NULL
 );
+-- Drive.OnRemoveDependentEntitiesFromContext only detaches a deleted drive's folders and folder
+-- configurations: the store removes them.
+CREATE TRIGGER DriveDeleted AFTER DELETE ON Drive
+BEGIN
+    DELETE FROM Folder WHERE FKDrive = old.PKDrive;
+    DELETE FROM FolderConfiguration WHERE FKDrive = old.PKDrive;
+END;
 CREATE TABLE Configuration (
     PKConfiguration integer PRIMARY KEY,
     Key nvarchar NOT NULL,
@@ -141,7 +155,7 @@ CREATE TABLE SmartAlbumTag (
     TagState int NOT NULL
 );
 CREATE TABLE Place (
-    PKPlace integer PRIMARY KEY,
+    PKPlace integer PRIMARY KEY AUTOINCREMENT,
     City nvarchar,
     County nvarchar,
     Region nvarchar,
@@ -159,7 +173,7 @@ CREATE TABLE PlaceFile (
     IsMaster bit NOT NULL
 );
 CREATE TABLE Share (
-    PKShare integer PRIMARY KEY,
+    PKShare integer PRIMARY KEY AUTOINCREMENT,
     ShareId nvarchar NOT NULL,
     EMail nvarchar,
     ShareLink nvarchar,
