@@ -72,6 +72,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter.FilesChanged += (s, e) => log.Add("files +" + Names(e.Added) + " ~" + Names(e.Modified) + " -" + Names(e.Deleted));
             adapter.FolderChanged += (s, e) => log.Add("folder " + e.ChangedType);
             adapter.FolderRenamed += (s, e) => log.Add("renamed " + e.NewName);
+            adapter.FileRenamed += (s, e) => log.Add("file " + e.OldName + ">" + e.NewName);
             var sink = new Sink();
             try
             {
@@ -87,6 +88,8 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                     var file = File.GetFile(library.Entities, key);
                     file.Title = "new";
                     library.Save();
+                    file.FileName = "c";
+                    library.Save();
                     file.Folder.FolderName = file.Folder.FolderName + "moved/";
                     library.Save();
                     file.Folder.Drive.DriveName = "Q:";
@@ -95,8 +98,8 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                     library.Save();
                     return true;
                 });
-                Assert.Equal(new[] { "files + ~b -", "renamed " + LibraryPathHelper.GetLocalFolderNamePart(folder) + "moved/", "files + ~ -b" }, log);
-                Assert.Equal(new[] { "b", "b", "b", "b" }, sink.Received);
+                Assert.Equal(new[] { "files + ~b -", "file b>c", "files + ~c -", "renamed " + LibraryPathHelper.GetLocalFolderNamePart(folder) + "moved/", "files + ~ -c" }, log);
+                Assert.Equal(new[] { "b", "c", "c", "c", "c" }, sink.Received);
 
                 // Without ReportImmediately, file changes wait for the compressor's timer.
                 log.Clear();
