@@ -4,7 +4,6 @@ namespace Ellemex.Framework.MediaLibrary.Tests
     using System.Collections.Generic;
     using System.Data.Entity.Core.Objects;
     using System.Linq;
-    using System.Runtime.ExceptionServices;
     using Ellemex.Framework.SmmContracts;
     using Xunit;
 
@@ -13,33 +12,6 @@ namespace Ellemex.Framework.MediaLibrary.Tests
         private static TestAdapter NewAdapter(string folder)
         {
             return new TestAdapter(folder, LibraryFeatures.FileScanner | LibraryFeatures.DriveManagement | LibraryFeatures.FolderManagement);
-        }
-
-        /// <summary>
-        /// Runs on the library's thread and hands back what failed there (Invoke only traces it).
-        /// </summary>
-        internal static void Run(LibraryAdapter adapter, Action<MediaLibrary> action)
-        {
-            Exception error = null;
-            var done = adapter.Invoke(library =>
-            {
-                try
-                {
-                    action(library);
-                }
-                catch (Exception e)
-                {
-                    error = e;
-                }
-
-                return true;
-            });
-            if (error != null)
-            {
-                ExceptionDispatchInfo.Capture(error).Throw();
-            }
-
-            Assert.True(done);
         }
 
         private static File[] Import(MediaLibrary library, params string[] names)
@@ -63,7 +35,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter.PlaylistFileChanged += (s, e) => files.Add(e.Added.Count() + "," + e.Deleted.Count());
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var keys = Import(library, "a.jpg", "b.jpg", "c.jpg").Select(f => f.PKFile).ToList();
                     var album = Playlist.CreateNewPlaylist(library.Entities, "Trip", PlaylistType.AlbumList, AlbumSortingMode.Manually);
@@ -109,7 +81,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             var adapter = NewAdapter(TestHost.NewFolder());
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var mix = Playlist.CreateNewPlaylist(library.Entities, "Mix", PlaylistType.NormalList, AlbumSortingMode.Manually);
                     Playlist.CreateNewPlaylist(library.Entities, "Box", PlaylistType.MultiRecordAlbumList, AlbumSortingMode.Manually);
@@ -139,7 +111,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             long key = 0;
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var files = Import(library, "a.jpg", "b.jpg");
                     var slideshow = Slideshow.CreateSlideshow(library.Entities, "Holiday");
@@ -200,7 +172,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter.SmartAlbumTagChanged += (s, e) => tags.Add(e.Added.Count() + "," + e.Deleted.Count());
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var album = SmartAlbum.CreateNewSmartAlbum(library.Entities, "Best", SmartAlbumType.Rating5, SmartAlbumSortMode.Name);
                     Assert.Same(album, SmartAlbum.GetSmartAlbum(library.Entities, album.PKSmartAlbum));

@@ -36,7 +36,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             long personKey = 0;
             try
             {
-                AlbumTests.Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var fileKey = ImportOne(library);
                     var face = Face.CreateNewFace(library.Entities, fileKey, "guid-1", "0.1,0.1,0.3,0.3");
@@ -81,7 +81,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter.PlaceFileChanged += (s, e) => links.Add(e.Added.Count() + "," + Changes(e.Modified) + "," + e.Deleted.Count());
             try
             {
-                AlbumTests.Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var fileKey = ImportOne(library);
                     var place = Place.CreatePlace(library.Entities, "Berlin", null, null, null, "Berlin", "Germany", "DE", "Berlin, Germany");
@@ -118,7 +118,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter.ShareFileChanged += (s, e) => links.Add(e.Added.Count() + "," + Changes(e.Modified) + "," + e.Deleted.Count());
             try
             {
-                AlbumTests.Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var fileKey = ImportOne(library);
                     var share = Share.CreateShare(library.Entities, "share-1", "a@example.org", "https://example.org/s/1", "Trip", (int)MediaKind.Picture);
@@ -158,7 +158,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             var adapter = NewAdapter(folder);
             try
             {
-                AlbumTests.Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var owner = Playlist.CreateNewPlaylist(library.Entities, "Owner", PlaylistType.NormalList, AlbumSortingMode.Manually);
                     scope = EntityBase.GetScopeOf(owner);
@@ -194,7 +194,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             var adapter = NewAdapter(TestHost.NewFolder());
             try
             {
-                AlbumTests.Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     library.Entities.AddToConfiguration(Configuration.CreateConfiguration(Configuration.ExcludeSmallImageFilesKey, "True"));
                     library.Entities.AddToConfiguration(Configuration.CreateConfiguration(Configuration.SmallImageSizeKey, "1024"));
@@ -226,12 +226,12 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             var writer = NewAdapter(folder);
             try
             {
-                AlbumTests.Run(reader, library =>
+                TestHost.Run(reader, library =>
                 {
                     library.Entities.AddToConfiguration(Configuration.CreateConfiguration("Test.Count", "1"));
                     library.Save();
                 });
-                AlbumTests.Run(writer, library =>
+                TestHost.Run(writer, library =>
                 {
                     Configuration.GetConfiguration(library.Entities, "Test.Count").Value = "2";
                     library.Save();

@@ -4,7 +4,6 @@ namespace Ellemex.Framework.MediaLibrary.Tests
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
-    using System.Runtime.ExceptionServices;
     using Ellemex.Framework.MediaLibrary.FolderManagement;
     using Ellemex.Framework.MediaLibrary.Helper;
     using Ellemex.Framework.SmmBasics;
@@ -16,30 +15,6 @@ namespace Ellemex.Framework.MediaLibrary.Tests
     {
         internal const LibraryFeatures Features = LibraryFeatures.FileScanner | LibraryFeatures.DriveManagement | LibraryFeatures.FolderManagement;
         private static readonly string Sep = Path.DirectorySeparatorChar.ToString();
-
-        /// <summary>Runs the action on the library's thread; its failure (Invoke swallows it) fails the test.</summary>
-        internal static void Run(TestAdapter adapter, Action<MediaLibrary> action)
-        {
-            Exception error = null;
-            var ran = false;
-            adapter.Invoke(library =>
-            {
-                try
-                {
-                    action(library);
-                    ran = true;
-                }
-                catch (Exception ex)
-                {
-                    error = ex;
-                }
-            });
-            if (error != null)
-            {
-                ExceptionDispatchInfo.Capture(error).Throw();
-            }
-            Assert.True(ran);
-        }
 
         private static string Sub(string folder, string name)
         {
@@ -57,7 +32,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter.IndexedFoldersChanged += (s, e) => reported.Add(e.Result);
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var libraryEvents = 0;
                     library.IndexedFoldersChanged += (s, e) => libraryEvents++;
@@ -87,7 +62,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter = new TestAdapter(libraryFolder, Features);
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var folder = library.IndexedFolders.Single();
                     Assert.Equal(root + Sep, folder.FolderPath);
@@ -111,7 +86,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             var adapter = new TestAdapter(TestHost.NewFolder(), Features);
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var folders = library.IndexedFolders;
                     folders.Add(a);
@@ -156,7 +131,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             var adapter = new TestAdapter(libraryFolder, Features);
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var folders = library.IndexedFolders;
                     // Off Windows there are no Windows Libraries to take the defaults' place.
@@ -180,7 +155,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter = new TestAdapter(libraryFolder, Features);
             try
             {
-                Run(adapter, library => Assert.Equal(0, library.IndexedFolders.Count));
+                TestHost.Run(adapter, library => Assert.Equal(0, library.IndexedFolders.Count));
             }
             finally
             {
@@ -197,7 +172,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             var adapter = new TestAdapter(libraryFolder, Features);
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var folders = library.IndexedFolders;
                     Assert.False(new IndexedFolder(Path.Combine(root, "missing")).IsConnected);
@@ -222,7 +197,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter = new TestAdapter(libraryFolder, LibraryFeatures.FileScanner);
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     Assert.Null(library.IndexedFolders);
                     var drive = library.Entities.Drive.Single();
@@ -253,7 +228,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             var adapter = new TestAdapter(TestHost.NewFolder(), Features);
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var folders = library.IndexedFolders;
                     folders.Add(a);
@@ -283,7 +258,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             var adapter = new TestAdapter(libraryFolder, Features);
             try
             {
-                Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     var folders = library.IndexedFolders;
                     folders.Add(a);
@@ -307,7 +282,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter = new TestAdapter(libraryFolder, LibraryFeatures.FileScanner | LibraryFeatures.FolderManagement);
             try
             {
-                Run(adapter, library => Assert.Equal(newDrive + LibraryPathHelper.GetLocalFolderNamePart(renamed), library.IndexedFolders.Single().FolderPath));
+                TestHost.Run(adapter, library => Assert.Equal(newDrive + LibraryPathHelper.GetLocalFolderNamePart(renamed), library.IndexedFolders.Single().FolderPath));
             }
             finally
             {

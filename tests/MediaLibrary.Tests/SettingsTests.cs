@@ -44,7 +44,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                 Assert.Equal(new[] { 100, 0, 300 }, new[] { loaded.SmallImageSize, loaded.SmallMusicSize, loaded.SmallVideoSize });
                 Assert.True(loaded.IncludeWindowsLibrary);
                 Assert.Equal(new[] { "true", "false", "true" }, Configuration.GetEntriesForSmallFileExclusion(adapter).OrderBy(c => c.Key).Select(c => c.Value));
-                FolderManagementTests.Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     Assert.Equal("300", Configuration.GetEntryForSmallFileExclusion(library.Entities, Configuration.SmallVideoSizeKey).Value);
                     Assert.True(Configuration.GetEntryForIncludeWindowsLibraries(library).ToBoolean());
@@ -58,7 +58,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter = new TestAdapter(TestHost.NewFolder(), LibraryFeatures.DriveManagement);
             try
             {
-                FolderManagementTests.Run(adapter, library => Assert.Throws<InvalidOperationException>(() => library.FileScannerSettings = new FileScannerSettings(0, 0, 0, false)));
+                TestHost.Run(adapter, library => Assert.Throws<InvalidOperationException>(() => library.FileScannerSettings = new FileScannerSettings(0, 0, 0, false)));
             }
             finally
             {
@@ -79,7 +79,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             other.DataChanged += (s, e) => otherChanged++;
             try
             {
-                FolderManagementTests.Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     library.IndexedFolders.Add(a);
                     library.IndexedFolders.SaveChanges();
@@ -92,7 +92,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
 
                 other.RemoveFolder(Id(adapter, a));
                 other.AddFolders(new[] { Id(adapter, b) });
-                FolderManagementTests.Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     Assert.Equal(b + Path.DirectorySeparatorChar, library.IndexedFolders.Single().FolderPath);
                     Assert.True(library.FileScannerSettings.IncludeWindowsLibrary);
@@ -121,7 +121,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                 other.AddFolders(new[] { Id(adapter, root) });
                 other.IncludeWindowsLibrary = true;
                 adapter.Shared.Retrieve();
-                FolderManagementTests.Run(adapter, library =>
+                TestHost.Run(adapter, library =>
                 {
                     Assert.Equal(root + Path.DirectorySeparatorChar, library.IndexedFolders.Single().FolderPath);
                     Assert.True(library.FileScannerSettings.IncludeWindowsLibrary);
@@ -135,7 +135,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             adapter = new TestAdapter(libraryFolder, Synced);
             try
             {
-                FolderManagementTests.Run(adapter, library => Assert.Equal(1, library.IndexedFolders.Count));
+                TestHost.Run(adapter, library => Assert.Equal(1, library.IndexedFolders.Count));
                 Assert.Equal(new[] { Id(adapter, root) }, adapter.Shared.FolderIds);
                 Assert.True(adapter.Shared.IncludeWindowsLibrary);
             }

@@ -3,11 +3,13 @@ namespace Ellemex.Framework.MediaLibrary.Tests
     using System;
     using System.Diagnostics;
     using System.IO;
+    using System.Runtime.ExceptionServices;
     using System.Threading;
     using System.Windows;
     using System.Windows.Threading;
     using Ellemex.Framework.SmmContracts;
     using Ellemex.Stubs.Services;
+    using Xunit;
 
     /// <summary>
     /// The host's part for the tests: a WPF-style application on its own thread, as a host
@@ -20,6 +22,34 @@ namespace Ellemex.Framework.MediaLibrary.Tests
         public static Application Application
         {
             get { return application; }
+        }
+
+        /// <summary>
+        /// Runs the action on the library's thread and hands back what failed there (Invoke only
+        /// traces it).
+        /// </summary>
+        public static void Run(LibraryAdapter adapter, Action<MediaLibrary> action)
+        {
+            Exception error = null;
+            var done = adapter.Invoke(library =>
+            {
+                try
+                {
+                    action(library);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+
+                return true;
+            });
+            if (error != null)
+            {
+                ExceptionDispatchInfo.Capture(error).Throw();
+            }
+
+            Assert.True(done);
         }
 
         public static string NewFolder()
