@@ -294,15 +294,19 @@ namespace Ellemex.Framework.SmmBasics
             }
             lock (gate)
             {
-                if (isShutdown)
-                {
-                    throw new InvalidOperationException("The task scheduler is shut down.");
-                }
-                task.Sequence = ++sequence;
                 task.IsScheduled = true;
-                tasks.Add(task);
-                Monitor.PulseAll(gate);
+                if (!isShutdown)
+                {
+                    task.Sequence = ++sequence;
+                    tasks.Add(task);
+                    Monitor.PulseAll(gate);
+                    return;
+                }
             }
+
+            // Shut down: the task ends as Shutdown ends a task that had not ended.
+            task.Abort();
+            Complete(task);
         }
 
         /// <summary>

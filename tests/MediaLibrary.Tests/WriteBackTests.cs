@@ -3,6 +3,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
     using System;
     using System.Linq;
     using System.Threading;
+    using System.Windows.Threading;
     using Ellemex.Framework.SmmBasics;
     using Ellemex.Framework.SmmContracts;
     using Ellemex.Framework.SmmContracts.MediaLibrary;
@@ -130,6 +131,59 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                 Assert.True(adapter.IsLibraryAvailable);
                 WaitFor(() => AllWrittenBack(adapter));
                 AssertStored(adapter, music, picture);
+            }
+            finally
+            {
+                adapter.Close();
+            }
+        }
+
+        /// <summary>Host work on the library's thread at Background priority, repeated until the library unloads.</summary>
+        static void KeepBusy(Dispatcher dispatcher, WaitHandle unloading)
+        {
+            if (!unloading.WaitOne(0))
+            {
+                dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => KeepBusy(dispatcher, unloading)));
+            }
+        }
+
+        [Fact]
+        public void ClosingRightAfterOpeningWithFilesFlaggedLeavesTheHostRunning()
+        {
+            var folder = TestHost.NewFolder();
+            var media = TestHost.NewFolder();
+            var adapter = new TestAdapter(folder, Features);
+            adapter.Invoke(library =>
+            {
+                var files = library.AddFiles(new[] { "a.jpg", "b.jpg", "c.jpg" }.Select(name => new TestMediaItem(TestHost.NewFile(media, name)))).ToList();
+                files.ForEach(file => file.State |= FileStates.MetadataNeedWriteBack);
+                library.SaveNotReport();
+            });
+            adapter.Close();
+            for (int i = 0; i < 3; i++)
+            {
+                // The write-back scan queued on opening waits behind the host's work and runs when
+                // the host waits for the library's thread to idle while it unloads, after the task
+                // scheduler is shut down.
+                var unloading = new ManualResetEvent(false);
+                Dispatcher dispatcher = null;
+                adapter = new TestAdapter(folder, Features);
+                adapter.Invoke(() => KeepBusy(dispatcher = Dispatcher.CurrentDispatcher, unloading));
+                adapter.MediaLibraryUnloading += (s, e) =>
+                {
+                    unloading.Set();
+                    var idle = new ManualResetEvent(false);
+                    dispatcher.BeginInvoke(DispatcherPriority.SystemIdle, new Action(() => idle.Set()));
+                    Assert.True(idle.WaitOne(10000), "the library's thread died");
+                };
+                Assert.True(adapter.IsLibraryAvailable);
+                adapter.Close();
+            }
+
+            adapter = new TestAdapter(folder, Features);
+            try
+            {
+                Assert.Equal(3, adapter.Invoke(library => library.Entities.File.Count()));
             }
             finally
             {
