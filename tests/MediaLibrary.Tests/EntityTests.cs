@@ -61,9 +61,23 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                     Assert.Same(group, FaceGroup.GetFaceGroup(library.Entities, group.PKGroup));
                     Assert.Equal(FaceGroupSortingMode.Place, group.FaceGroupSortingMode);
                     Assert.Equal(new[] { person.PKPerson }, library.Entities.FaceGroupPerson.Where(l => l.FKGroup == group.PKGroup).Select(l => l.FKPerson));
+
+                    // The keys of the newest person, group and face are not given out again, so
+                    // new ones take over none of the rows that point at them.
+                    library.Entities.DeleteObject(person);
+                    library.Entities.DeleteObject(group);
+                    library.Entities.DeleteObject(face);
+                    library.Save();
+                    var newPerson = Person.CreateNewPerson(library.Entities, "Cid", 0);
+                    var newGroup = FaceGroup.CreateNewFaceGroup(library.Entities, "Friends", FaceGroupSortingMode.Place);
+                    var newFace = Face.CreateNewFace(library.Entities, fileKey, "guid-2", "0.5,0.5,0.1,0.1");
+                    library.Save();
+                    Assert.True(newPerson.PKPerson > personKey && newGroup.PKGroup > group.PKGroup && newFace.PKFace > face.PKFace);
+                    Assert.Empty(library.Entities.Face.Where(f => f.FKPerson == newPerson.PKPerson));
+                    Assert.Empty(library.Entities.FaceGroupPerson.Where(l => l.FKPerson == newPerson.PKPerson || l.FKGroup == newGroup.PKGroup));
                 });
-                Assert.Equal(new[] { "1,,0", "0,FKPerson:-1>" + personKey + ";StateInternal:0>6,0" }, faces);
-                Assert.Equal(new[] { "1,,0", "0,PersonName:Ann>Anna,0" }, persons);
+                Assert.Equal(new[] { "1,,0", "0,FKPerson:-1>" + personKey + ";StateInternal:0>6,0", "0,,1", "1,,0" }, faces);
+                Assert.Equal(new[] { "1,,0", "0,PersonName:Ann>Anna,0", "0,,1", "1,,0" }, persons);
             }
             finally
             {

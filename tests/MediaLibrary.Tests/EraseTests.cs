@@ -59,23 +59,35 @@ namespace Ellemex.Framework.MediaLibrary.Tests
         }
 
         [Fact]
-        public void DeleteFilesRemovesTheFilesWithTheirTagEntriesAndReportsThem()
+        public void DeleteFilesRemovesTheFilesWithTheirTagAndAlbumEntriesAndReportsThem()
         {
             long[] keys;
-            var adapter = Open(out keys, "a.jpg", "b.jpg");
+            var adapter = Open(out keys, "a.jpg", "b.jpg", "c.jpg");
             var deleted = new List<long>();
             adapter.FilesChanged += (s, e) => { lock (deleted) deleted.AddRange(e.Deleted.Select(f => f.PKFile)); };
             try
             {
                 var first = keys[0];
+                var last = keys[2];
                 Assert.Equal(new[] { first }, Rows(adapter, e => e.FileTag2.Where(t => t.KeyType == (byte)FileTagType.File).Select(t => t.PrimaryKey)));
                 Assert.Single(Rows(adapter, e => e.FileTag2.Where(t => t.KeyType == (byte)FileTagType.Tag).Select(t => t.PrimaryKey)));
-                var ids = Erase(adapter, library => new[] { library.FileEraser.DeleteFiles(library.Entities.File.Where(f => f.PKFile == first).ToList()) });
+                TestHost.Run(adapter, library =>
+                {
+                    Playlist.CreateNewPlaylist(library.Entities, "Trip", PlaylistType.AlbumList, AlbumSortingMode.Manually).AddFiles(keys);
+                    library.Save();
+                });
+                var ids = Erase(adapter, library => new[] { library.FileEraser.DeleteFiles(library.Entities.File.Where(f => f.PKFile == first || f.PKFile == last).ToList()) });
                 Assert.True(ids[0] > 0);
                 Assert.Equal(new[] { keys[1] }, Rows(adapter, e => e.File.Select(f => f.PKFile)));
-                // The file's entry goes, and the tag's entry with it as it lists no file any more.
-                Assert.Empty(Rows(adapter, e => e.FileTag2.Select(t => t.PrimaryKey)));
-                lock (deleted) Assert.Equal(new[] { keys[0] }, deleted);
+                // The files' entries go, and the entry of "t" with them as it lists no file any more;
+                // the album's tag keeps the file that is left.
+                Assert.Equal(new[] { keys[1] }, Rows(adapter, e => e.FileTag2.Where(t => t.KeyType == (byte)FileTagType.File).Select(t => t.PrimaryKey)));
+                Assert.Equal(Rows(adapter, e => e.Tag.Where(t => t.TagName == "Trip").Select(t => t.PKTag)), Rows(adapter, e => e.FileTag2.Where(t => t.KeyType == (byte)FileTagType.Tag).Select(t => t.PrimaryKey)));
+                lock (deleted) Assert.Equal(new[] { first, last }, deleted.OrderBy(k => k));
+                // The album keeps only the file that is left, and a new file takes no erased key.
+                Assert.Equal(new[] { keys[1] }, Rows(adapter, e => e.PlaylistFile.Select(f => f.FKFile)));
+                var added = adapter.Invoke(library => library.AddFiles(new[] { new TestMediaItem(TestHost.NewFile(TestHost.NewFolder(), "d.jpg")) }).Single().PKFile);
+                Assert.True(added > last);
                 // Nothing to erase queues nothing.
                 Assert.Equal(0, adapter.Invoke(library => (int?)library.FileEraser.DeleteFiles(new File[0])));
             }
@@ -133,7 +145,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
         }
     
         [Fact]
-        public void DeletingADriveRemovesItsFoldersAndFolderConfigurations()
+        public void DeletingADriveRemovesItsFoldersFilesAndFolderConfigurations()
         {
             long[] keys;
             var adapter = Open(out keys, "a.jpg");
@@ -150,10 +162,12 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                     library.Entities.DeleteObject(library.Entities.Drive.Single());
                     library.Save();
                     return new[] { before, folder.EntityState == EntityState.Detached ? 0 : 1, tracked(), library.Entities.Drive.Count(), library.Entities.Folder.Count(),
-                        (int)library.Entities.ExecuteStoreQuery<long>("SELECT COUNT(*) FROM FolderConfiguration").Single() };
+                        (int)library.Entities.ExecuteStoreQuery<long>("SELECT COUNT(*) FROM FolderConfiguration").Single(),
+                        (int)library.Entities.ExecuteStoreQuery<long>("SELECT COUNT(*) FROM File").Single() };
                 });
-                // Folder and FolderConfiguration were tracked; afterwards neither they nor the rows are left.
-                Assert.Equal(new[] { 2, 0, 0, 0, 0, 0 }, counts);
+                // Folder and FolderConfiguration were tracked; afterwards neither they nor the rows,
+                // nor the rows of the folder's files, are left.
+                Assert.Equal(new[] { 2, 0, 0, 0, 0, 0, 0 }, counts);
             }
             finally
             {

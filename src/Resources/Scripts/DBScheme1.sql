@@ -7,7 +7,7 @@ CREATE TABLE Drive (
     IsSlowDevice bit NOT NULL
 );
 CREATE TABLE File (
-    PKFile integer PRIMARY KEY,
+    PKFile integer PRIMARY KEY AUTOINCREMENT,
     FKFolder integer NOT NULL,
     FileName nvarchar NOT NULL,
     Extension nvarchar NOT NULL,
@@ -49,8 +49,14 @@ CREATE TRIGGER PlaylistDeleted AFTER DELETE ON Playlist
 BEGIN
     DELETE FROM PlaylistFile WHERE FKPlaylist = old.PKPlaylist;
 END;
--- A deleted slideshow, place or share leaves its file rows (and a slideshow its Property rows,
--- scoped by key): their keys are never given out again.
+-- An erased file leaves the albums and playlists it was in.
+CREATE TRIGGER FileDeleted AFTER DELETE ON File
+BEGIN
+    DELETE FROM PlaylistFile WHERE FKFile = old.PKFile;
+END;
+-- A deleted file, face, person, face group, slideshow, place or share leaves the rows that point
+-- at it (a person its faces and groups, a slideshow its Property rows, scoped by key, and so on):
+-- their keys are never given out again.
 CREATE TABLE Slideshow (
     PKSlideshow integer PRIMARY KEY AUTOINCREMENT,
     Name nvarchar NOT NULL,
@@ -85,9 +91,10 @@ CREATE TABLE FolderConfiguration (
     MediaKindString nvarchar NOT NULL
 );
 -- Drive.OnRemoveDependentEntitiesFromContext only detaches a deleted drive's folders and folder
--- configurations: the store removes them.
+-- configurations: the store removes them, and the files of those folders.
 CREATE TRIGGER DriveDeleted AFTER DELETE ON Drive
 BEGIN
+    DELETE FROM File WHERE FKFolder IN (SELECT PKFolder FROM Folder WHERE FKDrive = old.PKDrive);
     DELETE FROM Folder WHERE FKDrive = old.PKDrive;
     DELETE FROM FolderConfiguration WHERE FKDrive = old.PKDrive;
 END;
@@ -104,7 +111,7 @@ CREATE TABLE Property (
     StorageType int NOT NULL
 );
 CREATE TABLE Face (
-    PKFace integer PRIMARY KEY,
+    PKFace integer PRIMARY KEY AUTOINCREMENT,
     FKFile integer NOT NULL,
     FKPerson integer NOT NULL,
     Guid nvarchar NOT NULL,
@@ -115,12 +122,12 @@ CREATE TABLE Face (
     MatchingScore real NOT NULL
 );
 CREATE TABLE Person (
-    PKPerson integer PRIMARY KEY,
+    PKPerson integer PRIMARY KEY AUTOINCREMENT,
     FKKeyFace integer NOT NULL,
     PersonName nvarchar NOT NULL
 );
 CREATE TABLE FaceGroup (
-    PKGroup integer PRIMARY KEY,
+    PKGroup integer PRIMARY KEY AUTOINCREMENT,
     GroupName nvarchar NOT NULL,
     SortingMode int NOT NULL
 );
