@@ -560,10 +560,11 @@ namespace Ellemex.Framework.MediaLibrary.FolderManagement
                 // FolderConfiguration is always passed from SMM.Wpf directly into a IndexedFolder
                 // instance, so we might only need to save that.
                 shouldSave = this.FolderConfiguration.Save();
+                shouldSave |= this.FolderConfiguration.IsHidden.GetValueOrDefault() != this.IsHidden;
             }
 
             // The state's Save runs even when there is no configuration or when nothing needed
-            // saving. Only the configuration's result is returned.
+            // saving. Only the configuration's result, or a changed hidden flag, is returned.
             this.CurrentState.Save(mediaLibrary);
             return shouldSave;
         }

@@ -669,16 +669,15 @@ namespace Ellemex.Framework.MediaLibrary.FolderManagement
         /// </summary>
         public void Clear()
         {
-            // Unlike Remove, each folder is saved at once here, so rows are deleted without a
-            // later SaveChanges call.
-            foreach (var item in this.watchedFolders)
+            // Each folder is removed as Remove does, and the removal is saved at once through
+            // SaveChanges, so listeners and the shared settings are told; a folder that was never
+            // saved is simply dropped.
+            foreach (var item in this.watchedFolders.ToList())
             {
-                item.Remove();
-                item.SaveChanges(this.mediaLibrary);
+                this.Remove(item);
             }
 
-            this.mediaLibrary.SaveNotReport();
-            this.watchedFolders.Clear();
+            this.SaveChanges();
             // This stops the default special folders from being added back after the user has
             // cleared everything.
             this.excludeSpecialFolders = true;

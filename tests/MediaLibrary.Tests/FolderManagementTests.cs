@@ -77,6 +77,81 @@ namespace Ellemex.Framework.MediaLibrary.Tests
         }
 
         [Fact]
+        public void HidingAFolderAloneIsSavedAndReported()
+        {
+            var root = TestHost.NewFolder();
+            var libraryFolder = TestHost.NewFolder();
+            var adapter = new TestAdapter(libraryFolder, Features);
+            try
+            {
+                TestHost.Run(adapter, library =>
+                {
+                    var folders = library.IndexedFolders;
+                    folders.Add(Sub(root, "alpha"));
+                    folders.Add(Sub(root, "beta"));
+                    folders.SaveChanges();
+                    var alpha = folders.Single(f => f.FolderPath.EndsWith("alpha" + Sep));
+                    alpha.IsHidden = true;
+                    Assert.Same(alpha, folders.SaveChanges().ChangedFolders.Single());
+                });
+            }
+            finally
+            {
+                adapter.Close();
+            }
+
+            adapter = new TestAdapter(libraryFolder, Features);
+            try
+            {
+                TestHost.Run(adapter, library => Assert.Equal(new[] { true, false }, library.IndexedFolders.OrderBy(f => f.FolderPath).Select(f => f.IsHidden)));
+            }
+            finally
+            {
+                adapter.Close();
+            }
+        }
+
+        [Fact]
+        public void ClearRemovesSavedAndUnsavedFoldersAndTellsListenersAndTheSharedSettings()
+        {
+            var root = TestHost.NewFolder();
+            var adapter = new TestAdapter(TestHost.NewFolder(), Features | LibraryFeatures.SynchronizableFolders);
+            var reported = new List<string>();
+            adapter.IndexedFoldersChanged += (s, e) => reported.AddRange(e.Result.RemovedFolders.Select(f => f.FolderPath));
+            try
+            {
+                TestHost.Run(adapter, library =>
+                {
+                    var folders = library.IndexedFolders;
+                    var saved = new[] { "a", "b", "c" }.Select(name => Sub(root, name) + Sep).ToList();
+                    saved.ForEach(path => folders.Add(path));
+                    folders.SaveChanges();
+                    Assert.Equal(3, adapter.Shared.FolderIds.Count());
+                    folders.Add(Sub(root, "unsaved"));
+                    var removed = 0;
+                    folders.CollectionChanged += (s, e) => removed++;
+                    reported.Clear();
+
+                    folders.Clear();
+                    Assert.Equal(4, removed);
+                    Assert.Equal(saved, reported.OrderBy(p => p));
+                    Assert.Equal(0, library.Entities.ExecuteStoreQuery<long>("SELECT COUNT(*) FROM FolderConfiguration").Single());
+                    // The collection stays usable.
+                    folders.Add(saved[0]);
+                    folders.SaveChanges();
+                    folders.Clear();
+                    Assert.Equal(0, folders.Count);
+                });
+                adapter.Shared.Retrieve();
+                Assert.Empty(adapter.Shared.FolderIds);
+            }
+            finally
+            {
+                adapter.Close();
+            }
+        }
+
+        [Fact]
         public void AddRefusesFoldersInsideWatchedOnesAndRemovalsWaitForSaveChanges()
         {
             var root = TestHost.NewFolder();
