@@ -254,7 +254,6 @@ namespace Ellemex.Framework.MediaLibrary
             Trace.TraceInformation("MediaLibrary(), " + fileNamePrefix);
             this.ReportImmediately = reportImmediately;
 
-            DiskFullHandler.DetectDiskFullException += this.DiskFullHandler_DetectDiskFullException;
             this.IsReadOnly = isReadOnly;
             this.SupportedFeatures = features;
             globalMetadataProvider = metadataProvider;
@@ -288,6 +287,7 @@ namespace Ellemex.Framework.MediaLibrary
             // seconds.
             this.networkDriveUpdateTimer = new Timer(this.TimerCallbackUpdateNetworkDrives, null, networkDriveUpdateMilliseconds, networkDriveUpdateMilliseconds);
             DriveDeviceMonitor.Instance.DriveDeviceChangedEvent += this.DriveDeviceChanged;
+            DiskFullHandler.DetectDiskFullException += this.DiskFullHandler_DetectDiskFullException;
         }
 
         private void DriveDeviceChanged(object sender, DriveDeviceEventArgs args)
@@ -362,15 +362,16 @@ namespace Ellemex.Framework.MediaLibrary
                     this.Entities = null;
                 }
 
-                // An SQLite failure moves the file aside, so the next start creates a fresh
-                // database. Other exceptions are only traced and leave Entities null.
+                // An SQLite failure moves the file aside and reaches the caller, whose next attempt
+                // creates a fresh database. Other exceptions are only traced and leave Entities null.
                 if (ex is SQLiteException)
                 {
                     Trace.TraceError("Fatal media database error, will attempt to reset the database: " + ex);
                     this.ResetDatabase();
+                    throw;
                 }
 
-                // Only a version mismatch reaches the caller; every other failure leaves a library
+                // A version mismatch reaches the caller too; every other failure leaves a library
                 // without a context.
                 if (ex is InvalidDatabaseException)
                 {
@@ -1038,6 +1039,7 @@ namespace Ellemex.Framework.MediaLibrary
                     }
 
                     this.Entities.AddToFile(file);
+                    filesDictionary.Add(fileObj.Name, file);
                 }
             }
             catch (Exception ex)

@@ -188,30 +188,24 @@ namespace Ellemex.Framework.MediaLibrary.Tests
         }
 
         [Fact]
-        public void AFileThatIsNoDatabaseIsMovedAsideAndTheNextOpenCreatesAFreshOne()
+        public void AFileThatIsNoDatabaseIsMovedAsideAndTheSameAdapterOpensAFreshOne()
         {
             var folder = TestHost.NewFolder();
             TestHost.NewFile(folder, "test.1.db", "no database");
-            var broken = new TestAdapter(folder, LibraryFeatures.FileScanner);
-            var fresh = new TestAdapter(folder, LibraryFeatures.FileScanner);
+            var adapter = new TestAdapter(folder, LibraryFeatures.FileScanner);
             var resets = new List<object>();
             TestHost.Application.Dispatcher.Invoke(() => new Window().AddHandler(DatabaseErrorEvents.DatabaseResetOnErrorEvent, new EventHandler<RoutedEventArgs>((s, e) => resets.Add(e.Source))));
             try
             {
-                // The file is moved aside and the library is left without a context: its settings
-                // then fail with an argument error, which the adapter neither retries nor reports.
-                Assert.False(broken.IsLibraryAvailable);
+                Assert.True(adapter.IsLibraryAvailable);
+                Assert.Equal(0, adapter.Invoke(library => library.Entities.File.Count()));
                 TestHost.Application.Dispatcher.Invoke(() => { });
-                Assert.DoesNotContain(broken, resets);
+                Assert.Equal(new object[] { adapter }, resets);
                 Assert.Equal("no database", System.IO.File.ReadAllText(Path.Combine(folder, "test.1.bk")));
-
-                Assert.True(fresh.IsLibraryAvailable);
-                Assert.Equal(0, fresh.Invoke(library => library.Entities.File.Count()));
             }
             finally
             {
-                broken.Close();
-                fresh.Close();
+                adapter.Close();
                 TestHost.Application.Dispatcher.Invoke(() => TestHost.Application.MainWindow = null);
             }
 

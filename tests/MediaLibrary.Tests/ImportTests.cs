@@ -54,6 +54,19 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                 Assert.Equal(result[0].PKFile, again.PKFile);
                 Assert.False(again.Hidden.Value);
                 Assert.Equal(2, again.Count);
+
+                // A new path twice in one call gives one file, and the folder takes later imports.
+                var g = new TestMediaItem(TestHost.NewFile(one, "g.jpg"));
+                var h = new TestMediaItem(TestHost.NewFile(one, "h.jpg"));
+                var counts = adapter.Invoke(library =>
+                {
+                    var twice = library.AddFiles(new[] { g, g }).Distinct().Count();
+                    library.Save();
+                    var later = library.AddFiles(new[] { h }).Count();
+                    library.Save();
+                    return new[] { twice, later, library.Entities.File.Count() };
+                });
+                Assert.Equal(new[] { 1, 1, 4 }, counts);
             }
             finally
             {

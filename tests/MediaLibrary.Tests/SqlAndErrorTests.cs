@@ -78,6 +78,17 @@ namespace Ellemex.Framework.MediaLibrary.Tests
         [Fact]
         public void ErrorsOnTheDatabaseThreadReportCorruptionAndAFullDatabase()
         {
+            // A library of a newer version is refused before the good one opens.
+            var refused = TestHost.NewFolder();
+            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(refused, "test.1.db")))
+            {
+                connection.Open();
+                new SQLiteCommand("CREATE TABLE Configuration (PKConfiguration integer PRIMARY KEY, Key nvarchar NOT NULL, Value nvarchar); INSERT INTO Configuration (Key, Value) VALUES ('Database.Version.Version', '2.1'); PRAGMA user_version = 2;", connection).ExecuteNonQuery();
+            }
+            var refusedAdapter = new TestAdapter(refused, LibraryFeatures.FileScanner);
+            Assert.False(refusedAdapter.IsLibraryAvailable);
+            refusedAdapter.Close();
+
             var folder = TestHost.NewFolder();
             var database = Path.Combine(folder, "test.1.db");
             var adapter = new TestAdapter(folder, LibraryFeatures.FileScanner);
@@ -106,9 +117,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
 
                 dispatcher.BeginInvoke(new Action(() => { throw new SQLiteException(SQLiteErrorCode.Full, "j1 full"); }));
                 Assert.True(adapter.Invoke(library => library.Entities.Configuration.Any()));
-                // A library whose construction failed in another test (DatabaseTests' reset) stays subscribed to
-                // the disk-full hook and may claim the error first, with its own database file of the same name.
-                Assert.EndsWith(Path.GetFileName(database), fullPath);
+                Assert.Equal(database, fullPath);
                 Assert.False(new SQLiteException(SQLiteErrorCode.Busy, "j1 busy").IsDiskFullException().IsDiskFull);
             }
             finally
