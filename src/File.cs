@@ -550,15 +550,15 @@ namespace Ellemex.Framework.MediaLibrary
         }
 
         /// <summary>
-        /// Copies the metadata the library keeps; a location not read (NaN) clears the file's one,
-        /// a file time not read keeps the file's one.
+        /// Copies the metadata the library keeps; no title gives the file name as AddFile does, a
+        /// location not read (NaN) clears the file's one, a file time not read keeps the file's one.
         /// </summary>
         public void UpdateMetadataFrom(MetadataProvider provider)
         {
             if (provider == null)
                 throw new ArgumentNullException("provider");
 
-            this.Title = provider.Title;
+            this.Title = string.IsNullOrEmpty(provider.Title) ? this.FileName : provider.Title;
             this.Rating = provider.Rating;
             this.ItemCreationTimeSource = (byte)provider.ItemCreateTimeSource;
             this.Latitude = double.IsNaN(provider.Latitude) ? (double?)null : provider.Latitude;

@@ -115,6 +115,7 @@ namespace Ellemex.Framework.MediaLibrary
                 task.QueryTagKeys();
                 task.QueryTags();
                 task.StoreTags();
+                library.SaveNotReport();
             }
         }
 

@@ -59,14 +59,15 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                 {
                     Names = library.Entities.File.OrderBy(f => f.FileName).Select(f => f.FileName + f.Extension).ToList(),
                     Moved = (from f in library.Entities.File from fo in library.Entities.Folder where f.FileName == "b" && f.FKFolder == fo.PKFolder select fo.FolderName + "|" + f.EventName).FirstOrDefault(),
-                    Titles = keys.Select(k => File.GetFile(library.Entities, k).Title).ToList(),
+                    Titles = library.Entities.File.OrderBy(f => f.FileName).Select(f => f.Title).ToList(),
                     Tags = Tag.GetTagsOfFile(library, keys[1]).Select(t => t.TagName).OrderBy(n => n).ToList(),
                     MetadataIndex = library.ReadConfigurationValue("Gmds.MetadataLastUpdate.Index", -2L),
                     PathIndex = library.ReadConfigurationValue("Gmds.PathMapperLastUpdate.Index", -2L),
                 });
                 Assert.Equal(new[] { "b.jpg", "c.jpg", "d.jpg", "song.mp3" }, result.Names);
                 Assert.Equal(LibraryPathHelper.GetLocalFolderNamePart(sub) + "|sub", result.Moved);
-                Assert.Equal(new[] { "Old", "New" }, result.Titles);
+                // b.jpg and d.jpg have no title in the service: they keep the file names they were imported with.
+                Assert.Equal(new[] { "a", "Old", "d", "New" }, result.Titles);
                 Assert.Equal(new[] { "x", "y" }, result.Tags);
                 Assert.Equal(adapter.Metadata.LastChangeMetadataIndex, result.MetadataIndex);
                 Assert.Equal(1L, result.PathIndex);

@@ -209,6 +209,9 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                 });
                 AssertStored(adapter, music, picture);
                 Assert.True(AllWrittenBack(adapter));
+                // The rows in the database hold neither flag either.
+                Assert.All(adapter.Invoke(library => library.Entities.ExecuteStoreQuery<long>("SELECT State FROM File").ToList()),
+                    state => Assert.Equal(0, state & (long)(FileStates.MetadataNeedWriteBack | FileStates.MetadataWritingBack)));
             }
             finally
             {
