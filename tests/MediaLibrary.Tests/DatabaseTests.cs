@@ -161,12 +161,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
         [Fact]
         public void AFileOfAnUnknownVersionIsRefusedAndKept()
         {
-            var folder = TestHost.NewFolder();
-            using (var connection = Open(folder))
-            {
-                new SQLiteCommand("CREATE TABLE Configuration (PKConfiguration integer PRIMARY KEY, Key nvarchar NOT NULL, Value nvarchar); INSERT INTO Configuration (Key, Value) VALUES ('Database.Version.Version', '2.1'); PRAGMA user_version = 2;", connection).ExecuteNonQuery();
-            }
-
+            var folder = NewerVersionFolder();
             var adapter = new TestAdapter(folder, LibraryFeatures.FileScanner);
             try
             {
@@ -281,6 +276,18 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                 return new Guid(1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11);
             }
             return Convert.ChangeType(3, type);
+        }
+
+        /// <summary>A new folder holding a library file of version 2.1, newer than the library knows.</summary>
+        internal static string NewerVersionFolder()
+        {
+            var folder = TestHost.NewFolder();
+            using (var connection = Open(folder))
+            {
+                new SQLiteCommand("CREATE TABLE Configuration (PKConfiguration integer PRIMARY KEY, Key nvarchar NOT NULL, Value nvarchar); INSERT INTO Configuration (Key, Value) VALUES ('Database.Version.Version', '2.1'); PRAGMA user_version = 2;", connection).ExecuteNonQuery();
+            }
+
+            return folder;
         }
 
         static SQLiteConnection Open(string folder)

@@ -79,13 +79,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
         public void ErrorsOnTheDatabaseThreadReportCorruptionAndAFullDatabase()
         {
             // A library of a newer version is refused before the good one opens.
-            var refused = TestHost.NewFolder();
-            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(refused, "test.1.db")))
-            {
-                connection.Open();
-                new SQLiteCommand("CREATE TABLE Configuration (PKConfiguration integer PRIMARY KEY, Key nvarchar NOT NULL, Value nvarchar); INSERT INTO Configuration (Key, Value) VALUES ('Database.Version.Version', '2.1'); PRAGMA user_version = 2;", connection).ExecuteNonQuery();
-            }
-            var refusedAdapter = new TestAdapter(refused, LibraryFeatures.FileScanner);
+            var refusedAdapter = new TestAdapter(DatabaseTests.NewerVersionFolder(), LibraryFeatures.FileScanner);
             Assert.False(refusedAdapter.IsLibraryAvailable);
             refusedAdapter.Close();
 
