@@ -108,6 +108,7 @@ namespace Ellemex.Framework.MediaLibrary
             {
                 ReportPropertyChanging("VolumeId");
                 _VolumeId = StructuralObject.SetValidValue(value, true);
+                volume = null;
                 ReportPropertyChanged("VolumeId");
             }
         }

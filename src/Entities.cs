@@ -82,11 +82,13 @@ namespace Ellemex.Framework.MediaLibrary {
                 var sqliteLockingError = false;
                 var changesCount = stateEntries.Count();
                 SQLiteException sqliteException;
+                var isSaved = false;
                 while (sqliteLockingError || changesCount > 0) {
                     if (!sqliteLockingError) changesCount--;
 
                     try {
                         base.SaveChanges();
+                        isSaved = true;
                         break;
                     }
                     catch (OptimisticConcurrencyException ex) {
@@ -131,7 +133,8 @@ namespace Ellemex.Framework.MediaLibrary {
                 //The last update needs to be updated even if the save failed for some reason.
                 this.MediaLibrary.LastUpdate = DateTime.Now;
 
-                if (isReportChange) {
+                //Changes that were not saved stay in the context and are reported by the save that stores them.
+                if (isReportChange && isSaved) {
                     modifications.ReportChanges(this.MediaLibrary.LastUpdate, startWriteBack);
                 }
             }

@@ -801,6 +801,8 @@ namespace Ellemex.Framework.MediaLibrary
 				mediaLibrary.DriveStateUpdated -= mediaLibrary_DriveStateUpdated;
 				mediaLibrary.PlaceChanged -= mediaLibrary_PlaceChanged;
 				mediaLibrary.PlaceFileChanged -= mediaLibrary_PlaceFileChanged;
+				mediaLibrary.ShareChanged -= mediaLibrary_ShareChanged;
+				mediaLibrary.ShareFileChanged -= mediaLibrary_ShareFileChanged;
 			}
 
 			if (taskScheduler != null)
@@ -820,7 +822,10 @@ namespace Ellemex.Framework.MediaLibrary
 
 			if (thread != null)
 			{
-				activeAdapters.Remove(thread.Thread);
+				lock (adapterLocker)
+				{
+					activeAdapters.Remove(thread.Thread);
+				}
 				// The thread is disposed before the library, so no queued dispatcher item can
 				// reach the library after it has been disposed.
 				thread.Dispose();
@@ -1611,8 +1616,9 @@ namespace Ellemex.Framework.MediaLibrary
 
 		private void CheckThumbnailDatabaseCorruptionCount(MediaLibrary library)
 		{
-			// Skipped until loaded; this check uses the field and never triggers a load.
-			if (!IsMediaLibraryLoaded) return;
+			// Skipped until loaded, and without a global metadata provider that holds the counter;
+			// this check uses the field and never triggers a load.
+			if (!IsMediaLibraryLoaded || GlobalMetadataProvider == null) return;
 
 			var repairRequired = false;
 			var globalCountText = GlobalMetadataProvider.GetConfiguration(keyThumbnailDatabaseCorruptionCount);

@@ -940,7 +940,7 @@ namespace Ellemex.Framework.MediaLibrary
                     this.AddFilesOfFolder(items.Key, items, this.IndexedFolders))).ToList();
 
             // Indexed folders added by TryAdd are saved before the entities.
-            this.IndexedFolders.SaveChanges(false);
+            this.IndexedFolders?.SaveChanges(false);
             this.Save();
             return results;
         }
@@ -951,7 +951,7 @@ namespace Ellemex.Framework.MediaLibrary
             var localDriveName = LibraryPathHelper.GetLocalDriveNamePart(folderPath);
             var localFolderName = LibraryPathHelper.GetLocalFolderNamePart(folderPath);
 
-            folderCollection.TryAdd(folderPath);
+            folderCollection?.TryAdd(folderPath);
 
             var drive = this.ForceDrive(localDriveName, true);
             if (drive != null)
@@ -1131,8 +1131,8 @@ namespace Ellemex.Framework.MediaLibrary
             }
 
             // The counter admits one run at a time. Every path through this method decrements
-            // exactly once: directly on skip or on an empty list, otherwise at the end of the
-            // queued worker.
+            // exactly once: directly on skip or on an empty or unread list, otherwise at the end
+            // of the queued worker.
             if (Interlocked.Increment(ref updateNetworkDrivesThreads) <= 1)
             {
                 if (isDrivesChanged || networkDrives == null)
@@ -1151,7 +1151,7 @@ namespace Ellemex.Framework.MediaLibrary
                     }
                 }
 
-                if (networkDrives.Any())
+                if (networkDrives != null && networkDrives.Any())
                 {
                     ThreadPool.QueueUserWorkItem(
                         a =>

@@ -95,6 +95,8 @@ namespace Ellemex.Framework.MediaLibrary
             {
                 this.ReportPropertyChanging("FKDrive");
                 this._FKDrive = StructuralObject.SetValidValue(value);
+                if (this.drive != null && this.drive.PKDrive != value)
+                    this.drive = null;
                 this.ReportPropertyChanged("FKDrive");
             }
         }

@@ -239,7 +239,7 @@ namespace Ellemex.Framework.MediaLibrary
         public IEnumerable<PlaylistFile> AddFiles(IEnumerable<long> fileKeys)
         {
             var newItems = fileKeys.Select(item => this.AddFileSimple(item)).ToList();
-            if (this.PlaylistType == PlaylistType.AlbumList)
+            if (this.PlaylistType == PlaylistType.AlbumList || this.PlaylistType == PlaylistType.MultiRecordAlbumList)
             {
                 List<File> filesOfAlbumList = Context.File.Where(file => fileKeys.Contains(file.PKFile)).ToList();
                 List<string> playListTags = Context.Tag.Where(tag => tag.TagName == Name && tag.TagType == (int)TagTypeValue.UserAlbumTag).Select(tag => tag.TagName).ToList();
@@ -264,7 +264,7 @@ namespace Ellemex.Framework.MediaLibrary
         /// <param name="strName">Modified play list name</param>
         private void SetTagName(string strName)
         {
-            if (this.TypeAsNumber == (int)PlaylistType.AlbumList && !string.IsNullOrEmpty(this.Name) && !string.IsNullOrEmpty(strName) && this.Name != strName)
+            if ((this.TypeAsNumber == (int)PlaylistType.AlbumList || this.TypeAsNumber == (int)PlaylistType.MultiRecordAlbumList) && !string.IsNullOrEmpty(this.Name) && !string.IsNullOrEmpty(strName) && this.Name != strName)
             {
                 Tag tag = Context.Tag.Where(t => t.TagType == (int)TagTypeValue.UserAlbumTag && t.TagName == this.Name).FirstOrDefault();
                 if (tag != null)

@@ -246,15 +246,15 @@ namespace Ellemex.Framework.MediaLibrary
             }
 
             // If no native contract supports this type then just serialize
-            StorageType = (int)ValueType.Object;
             // BinaryFormatter throws for types not marked serializable. The exception is not
-            // caught here, and StorageType has already been set to Object.
+            // caught here, and StorageType and Storage are left as they were.
             using (var memoryStream = new MemoryStream())
             {
                 var binFormatter = new BinaryFormatter();
                 binFormatter.Serialize(memoryStream, newValue);
                 memoryStream.Position = 0;
                 Storage = memoryStream.ToArray();
+                StorageType = (int)ValueType.Object;
             }
         }
 

@@ -575,7 +575,7 @@ namespace Ellemex.Framework.MediaLibrary {
         }
 
         private static void AddFileKeyIntoTags(MediaLibrary ml, long fileKey, IEnumerable<string> tagNames, List<FileTag2> allFileTag2s, Dictionary<string, Tag> dict) {
-            foreach (var name in tagNames) {
+            foreach (var name in tagNames ?? Enumerable.Empty<string>()) {
                 Tag tag;
                 if (dict.TryGetValue(name, out tag)) {
                     int index = 0;

@@ -84,8 +84,10 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                 TestHost.Run(adapter, library =>
                 {
                     var mix = Playlist.CreateNewPlaylist(library.Entities, "Mix", PlaylistType.NormalList, AlbumSortingMode.Manually);
-                    Playlist.CreateNewPlaylist(library.Entities, "Box", PlaylistType.MultiRecordAlbumList, AlbumSortingMode.Manually);
+                    var box = Playlist.CreateNewPlaylist(library.Entities, "Box", PlaylistType.MultiRecordAlbumList, AlbumSortingMode.Manually);
                     Assert.Equal("Box", AlbumTags(library));
+                    var file = Import(library, "a.jpg")[0];
+                    box.AddFiles(new[] { file.PKFile });
                     mix.SetType(PlaylistType.AlbumList);
                     Assert.Equal("Box,Mix", AlbumTags(library));
                     mix.SetType(PlaylistType.NormalList);
@@ -95,6 +97,11 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                     library.Save();
                     Assert.Null(Playlist.LoadPlaylist(library.Entities, "Mix", (int)PlaylistType.NormalList, AlbumSortingMode.Manually));
                     Assert.Same(mix, Playlist.LoadPlaylist(library.Entities, "Mix", (int)PlaylistType.NormalList, AlbumSortingMode.Date));
+
+                    // A multi-record album tags its files and renames its tag like an album list.
+                    box.Name = "Crate";
+                    library.Save();
+                    Assert.Equal(new[] { "Crate" }, Tag.GetTagsOfFile(library, file.PKFile).Select(t => t.TagName));
                 });
             }
             finally

@@ -43,6 +43,17 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                 Assert.Equal(2L, new SQLiteCommand("PRAGMA user_version", connection).ExecuteScalar());
                 Assert.Equal("2.0", new SQLiteCommand("SELECT Value FROM Configuration WHERE Key='Database.Version.Version'", connection).ExecuteScalar());
             }
+
+            // The global metadata provider is optional: a library loads without one.
+            adapter = new TestAdapter(folder, LibraryFeatures.FileScanner, "test", new ObjectIdPathMapper(), null, new SharedIndexedFolderSettings());
+            try
+            {
+                Assert.True(adapter.Invoke(library => library.Entities.Configuration.Any()));
+            }
+            finally
+            {
+                adapter.Close();
+            }
         }
 
         [Fact]
@@ -193,7 +204,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             try
             {
                 Assert.True(adapter.IsLibraryAvailable);
-                Assert.Equal(0, adapter.Invoke(library => library.Entities.File.Count()));
+                Assert.True(adapter.Invoke(library => library.Entities.Configuration.Any()));
                 TestHost.Application.Dispatcher.Invoke(() => { });
                 Assert.Equal(new object[] { adapter }, resets);
                 Assert.Equal("no database", System.IO.File.ReadAllText(Path.Combine(folder, "test.1.bk")));

@@ -181,6 +181,8 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                         Property.GetOrCreate(library.Entities, scope, pair.Key).Value = pair.Value;
                     }
 
+                    // A value that cannot be serialised leaves the stored number as it was.
+                    Assert.ThrowsAny<Exception>(() => Property.GetOrCreate(library.Entities, scope, "int").Value = new TestMediaItem("/x.jpg"));
                     library.Save();
                 });
             }

@@ -72,6 +72,17 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             {
                 adapter.Close();
             }
+
+            // A library without folder management imports without watching the folder.
+            adapter = new TestAdapter(TestHost.NewFolder(), LibraryFeatures.FileScanner | LibraryFeatures.DriveManagement);
+            try
+            {
+                Assert.Equal(new[] { "a" }, adapter.Invoke(library => library.AddFiles(new[] { new TestMediaItem(a) }).Select(f => f.Title).ToList()));
+            }
+            finally
+            {
+                adapter.Close();
+            }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 namespace Ellemex.Framework.MediaLibrary.Tests
 {
     using System;
+    using System.Collections.Generic;
     using System.Data;
     using System.Data.SQLite;
     using System.IO;
@@ -149,6 +150,22 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                 }
 
                 Assert.Equal(1, adapter.Invoke(library => library.Entities.Tag.Count(tag => tag.TagName == "busy")));
+
+                // A save that fails for another reason reports nothing; the save that stores the
+                // change reports it.
+                var added = new List<string>();
+                adapter.TagsChanged += (s, e) => added.AddRange(e.Added.Select(t => t.TagName));
+                EventHandler failing = (s, e) => { throw new InvalidOperationException("mapping"); };
+                TestHost.Run(adapter, library =>
+                {
+                    library.Entities.SavingChanges += failing;
+                    library.Entities.AddToTag(Tag.CreateTag("later", TagTypeValue.UserTag));
+                    library.Save();
+                    Assert.Empty(added);
+                    library.Entities.SavingChanges -= failing;
+                    library.Save();
+                });
+                Assert.Equal(new[] { "later" }, added);
             }
             finally
             {

@@ -182,12 +182,12 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                     Tag.UpdateManyFileTags(
                         library,
                         f,
-                        new[] { new[] { "t2", "t2" }, new[] { "t1", "t2" }, new string[0] },
-                        new[] { new string[0], new[] { "dir" }, new[] { "dir" } },
+                        new[] { new[] { "t2", "t2" }, new[] { "t1" }, new string[0] },
+                        new[] { null, new[] { "dir" }, new[] { "dir" } },
                         StartWriteBack.No);
                     return test.Index(library) + " " + Names(library.Entities.Tag.Select(t => t.TagName));
                 });
-                Assert.Equal("a:album,meta,t2 b:album,meta,t1,t2,dir c:dir album:a,b meta:a,b t1:b t2:a,b dir:b,c album,meta,t1,t2,dir", index);
+                Assert.Equal("a:album,meta,t2 b:album,meta,t1,dir c:dir album:a,b meta:a,b t1:b t2:a dir:b,c album,meta,t1,t2,dir", index);
                 Assert.Equal(SimpleIpcMessage.DbUpdated, test.Messages.Last());
             }
         }

@@ -105,7 +105,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
         {
         }
 
-        private TestAdapter(string folder, LibraryFeatures features, string prefix, ObjectIdPathMapper paths, GlobalMetadataService metadata, SharedIndexedFolderSettings shared)
+        internal TestAdapter(string folder, LibraryFeatures features, string prefix, ObjectIdPathMapper paths, GlobalMetadataService metadata, SharedIndexedFolderSettings shared)
             : base(prefix, false, features, new SimpleIpc(folder), metadata, new ThumbnailStore(paths), paths, shared)
         {
             GC.KeepAlive(TestHost.Application);
