@@ -81,7 +81,7 @@ namespace Ellemex.Framework.MediaLibrary.Helper.ShellLib
         int BindToObject(
             [In] IntPtr pidl,
             [In] IntPtr pbc,
-            [In] Guid riid,
+            [In] ref Guid riid,
             out IntPtr ppv
             );
 
@@ -89,7 +89,7 @@ namespace Ellemex.Framework.MediaLibrary.Helper.ShellLib
         int BindToStorage(
             [In] IntPtr pidl,
             [In] IntPtr pbc,
-            [In] Guid riid,
+            [In] ref Guid riid,
             out IntPtr ppv
             );
 
@@ -107,7 +107,7 @@ namespace Ellemex.Framework.MediaLibrary.Helper.ShellLib
         [PreserveSig]
         int CreateViewObject(
             [In] IntPtr hwndOwner,
-            [In] Guid riid,
+            [In] ref Guid riid,
             out IntPtr ppv
             );
 
@@ -126,8 +126,8 @@ namespace Ellemex.Framework.MediaLibrary.Helper.ShellLib
         int GetUIObjectOf(
             IntPtr hwndOwner,
             uint cidl,
-            IntPtr[] apidl,
-            Guid riid,
+            [In, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] IntPtr[] apidl,
+            ref Guid riid,
             ref uint rgfReserved,
             out IntPtr ppv
             );
