@@ -25,7 +25,7 @@ namespace Ellemex.Framework.MediaLibrary.Helper
 
         public bool IsLocalApplicationData
         {
-            get { return ((!String.IsNullOrEmpty(path)) && (GetDriveLetter(path) == GetDriveLetter(Environment.SpecialFolder.ApplicationData))); }
+            get { return ((!String.IsNullOrEmpty(path)) && (GetDriveLetter(path) == GetDriveLetter(Environment.SpecialFolder.LocalApplicationData))); }
         }
 
         /// <summary>

@@ -20,6 +20,8 @@ namespace Ellemex.Framework.MediaLibrary.Helper {
     /// </summary>
     private static ThreadWithDispatcher staThread;
 
+    private static readonly object staThreadLock = new object();
+
     /// <summary>
     /// Returns a localized folder name given a path to a folder.
     /// </summary>
@@ -36,9 +38,11 @@ namespace Ellemex.Framework.MediaLibrary.Helper {
 
     private static ThreadWithDispatcher STAThread {
       get {
-        // Lazy creation is unguarded, so concurrent first calls can each create a thread.
-        if (staThread == null) {
-          staThread = new BackgroundThreadWithDispatcher("ShellHelper.STA_thread", ApartmentState.STA);
+        // Lazy creation is locked, so concurrent first calls share one thread.
+        lock (staThreadLock) {
+          if (staThread == null) {
+            staThread = new BackgroundThreadWithDispatcher("ShellHelper.STA_thread", ApartmentState.STA);
+          }
         }
 
         return staThread;
@@ -128,9 +132,10 @@ namespace Ellemex.Framework.MediaLibrary.Helper {
         // This could throw for some un-indexed OS folders on some computers, such as Vista/7's "Backup in progress" folder 
         ShellApi.SHBindToParent(pidl, ShellGuids.IID_IShellFolder, out ppv, ref relativePidl);
         shellFolder = (IShellFolder)Marshal.GetTypedObjectForIUnknown(ppv, typeof(IShellFolder));
+        Marshal.Release(ppv);
         ShellApi.STRRET stringret;
         shellFolder.GetDisplayNameOf(relativePidl, 0, out stringret);
-        ShellApi.StrRetToBSTR(ref stringret, pidl, out name);
+        ShellApi.StrRetToBSTR(ref stringret, relativePidl, out name);
       }
       catch (Exception ex) {
         // Errors are logged and an empty name is returned, so the caller gets an empty segment

@@ -31,9 +31,8 @@ namespace Ellemex.Framework.MediaLibrary.Helper {
 
         List<Uri> list = new List<Uri>(); 
 
-        // ShellLibraries returns null after an error, which this loop does not handle and which
-        // then throws.
-        foreach (ShellLibrary lib in ShellLibraries) {
+        // ShellLibraries returns null after an error, which this loop takes as no libraries.
+        foreach (ShellLibrary lib in ShellLibraries ?? Enumerable.Empty<ShellLibrary>()) {
           list.AddRange(WindowsLibraryHelper.GetLibraryFolders(lib));
         }
 
@@ -177,8 +176,8 @@ namespace Ellemex.Framework.MediaLibrary.Helper {
         }
 
         string str = "--- Windows libraries ---\n\n";
-        // Throws if ShellLibraries returned null after an internal error.
-        foreach (ShellLibrary lib in ShellLibraries) {
+        // No libraries are listed if ShellLibraries returned null after an internal error.
+        foreach (ShellLibrary lib in ShellLibraries ?? Enumerable.Empty<ShellLibrary>()) {
           str = str + "Name[" + lib.Name + "]\n";
           str = str + " +-- ParsingName[" + lib.ParsingName + "]\n";
           str = str + " +-- IsReadOnly[" + lib.IsReadOnly + "] (i.e. opened in read-only mode)\n";

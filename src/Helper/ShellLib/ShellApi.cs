@@ -18,8 +18,11 @@ namespace Ellemex.Framework.MediaLibrary.Helper.ShellLib
             // The HRESULT from SHGetMalloc is discarded, so a failed call is not reported here.
             IntPtr mallocPtr;
             ShellApi.SHGetMalloc(out mallocPtr);
-            // Wraps the unmanaged pointer as a runtime callable wrapper typed as IMalloc.
-            return (IMalloc)Marshal.GetTypedObjectForIUnknown(mallocPtr, typeof(IMalloc));
+            // Wraps the unmanaged pointer as a runtime callable wrapper typed as IMalloc, which
+            // holds its own reference, so the shell's reference on the pointer is released.
+            var malloc = (IMalloc)Marshal.GetTypedObjectForIUnknown(mallocPtr, typeof(IMalloc));
+            Marshal.Release(mallocPtr);
+            return malloc;
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
@@ -31,7 +34,9 @@ namespace Ellemex.Framework.MediaLibrary.Helper.ShellLib
             ShellApi.SHGetDesktopFolder(out pDesktopFolderPtr);
             // The desktop folder is the root of the shell namespace, so other shell folders are
             // reached from it.
-            return (IShellFolder)Marshal.GetTypedObjectForIUnknown(pDesktopFolderPtr, typeof(IShellFolder));
+            var desktopFolder = (IShellFolder)Marshal.GetTypedObjectForIUnknown(pDesktopFolderPtr, typeof(IShellFolder));
+            Marshal.Release(pDesktopFolderPtr);
+            return desktopFolder;
         }
     }
     #endregion
