@@ -171,7 +171,8 @@ namespace Ellemex.Framework.MediaLibrary
                             }
                         }
                         // A folder-mode query that comes back empty means all files are gone, so
-                        // the folder row itself is deleted here. A failure is only traced.
+                        // the folder row itself is deleted here. A failure is traced and aborts the
+                        // task, so the folder id stays for EraseAll to resume.
                         if (!files2Process.Any() && folder4Del != null)
                         {
                             try
@@ -182,6 +183,7 @@ namespace Ellemex.Framework.MediaLibrary
                             catch (Exception exception)
                             {
                                 MHStackTrace.Instance.Trace(exception);
+                                Abort();
                             }
                         }
                     },
@@ -245,6 +247,8 @@ namespace Ellemex.Framework.MediaLibrary
             catch (Exception exception)
             {
                 MHStackTrace.Instance.Trace(exception);
+                // Aborted, so the folder id stays for EraseAll to resume the erase.
+                Abort();
                 // Avoid to repeat ProcessChunk too often from caller in case of an exception:
                 return false; // EOF. 
             }

@@ -62,9 +62,11 @@ namespace Ellemex.Framework.MediaLibrary
 
         private void InitializeIfNecessary()
         {
-            // Runs once, on the first Sync call. It is marked done even when no shared settings
-            // exist, so a later appearance of them is not handled here.
+            // Runs once, on the first Sync call. It is marked done first, so a Sync call made while
+            // it runs (the scanner settings getter makes one) does nothing, and even when no shared
+            // settings exist, so a later appearance of them is not handled here.
             if (!initialized) {
+                initialized = true;
                 if (mediaLibrary.SharedIndexedFolderSettings != null) {
                     ISharedDataStoreObject settings = mediaLibrary.SharedIndexedFolderSettings as ISharedDataStoreObject;
                     // An unchanged fresh version means the shared store was never written, so
@@ -84,8 +86,6 @@ namespace Ellemex.Framework.MediaLibrary
                         UpdateAllFromSharedSettings();
                     }
                 }
-
-                initialized = true;
             }
         }
 
@@ -226,7 +226,9 @@ namespace Ellemex.Framework.MediaLibrary
         {
             RetrieveSharedSettings();
             // IncludeWindowsLibrary is the only scanner setting written to the shared store.
-            mediaLibrary.SharedIndexedFolderSettings.IncludeWindowsLibrary = mediaLibrary.FileScannerSettings.IncludeWindowsLibrary;
+            if (mediaLibrary.FileScannerSettings != null) {
+                mediaLibrary.SharedIndexedFolderSettings.IncludeWindowsLibrary = mediaLibrary.FileScannerSettings.IncludeWindowsLibrary;
+            }
             UpdateLastSharedIndexerSettingsUpdateVersion();
         }
 
@@ -398,8 +400,9 @@ namespace Ellemex.Framework.MediaLibrary
         private bool disposed = false;
 
         /// <summary>
-        /// Only IndexedFoldersChanged and DataChanged are detached here. disposed is set in
-        /// finally, so a second call does nothing even if the first one threw.
+        /// Only IndexedFoldersChanged, FileScannerSettingsChanged and DataChanged are detached
+        /// here. disposed is set in finally, so a second call does nothing even if the first one
+        /// threw.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -410,6 +413,7 @@ namespace Ellemex.Framework.MediaLibrary
                     if (disposing)
                     {
                         mediaLibrary.IndexedFoldersChanged -= new EventHandler<IndexedFoldersChangedEventArgs>(IndexedFolders_IndexedFoldersChanged);
+                        mediaLibrary.FileScannerSettingsChanged -= new EventHandler<EventArgs>(mediaLibrary_FileScannerSettingsChanged);
                         if (mediaLibrary.SharedIndexedFolderSettings != null)
                         {
                             (mediaLibrary.SharedIndexedFolderSettings as ISharedDataStoreObject)

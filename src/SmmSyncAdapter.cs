@@ -73,6 +73,10 @@ namespace Ellemex.Framework.MediaLibrary
                     newSyncTask.Completed += completedHandler;
                 }
                 lock (currentSyncTaskLock) {
+                    // Another call may have stored its task since the check above.
+                    if (currentSyncTask != null && !currentSyncTask.IsCompleted) {
+                        return null;
+                    }
                     currentSyncTask = newSyncTask;
                 }
                 libraryAdapter.SimpleIpc.Broadcast(SimpleIpcMessage.SMM_SYNC_TASK_STARTED);

@@ -268,8 +268,8 @@ namespace Ellemex.Framework.MediaLibrary
             }
 
             // Iterator used up: save, store the index that was reached, then look for changes made
-            // meanwhile. Storing happens after Save, so a crash leaves the old index and the
-            // changes are replayed.
+            // meanwhile. Storing happens after Save, so a crash, or a Save that throws (it ends the
+            // phase), leaves the old index and the changes are replayed.
             if (!processChunk)
             {
                 try
@@ -279,6 +279,7 @@ namespace Ellemex.Framework.MediaLibrary
                 catch (Exception exc)
                 {
                     MHStackTrace.Instance.Trace(exc);
+                    return false;
                 }
                 mediaLibrary.StoreLastPathmapperUpdateIndex(this.myCurrentPathMapperUpdateIndex);
                 // True when new changes came in during this round, which keeps the task in this
@@ -491,9 +492,10 @@ namespace Ellemex.Framework.MediaLibrary
                 catch (Exception exc)
                 {
                     MHStackTrace.Instance.Trace(exc);
+                    return false;
                 }
-                // The index is stored only when the round is done, so a stop within a round
-                // repeats the whole round next time.
+                // The index is stored only when the round is done and saved, so a stop within a
+                // round, or a Save that throws (it ends the phase), repeats the whole round next time.
                 mediaLibrary.StoreLastMetadataUpdateIndex(this.myCurrentMetadataUpdateIndex);
                 processChunk = RefreshMediaObjectChanges(mediaLibrary);
             }

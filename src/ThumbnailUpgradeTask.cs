@@ -175,9 +175,9 @@ namespace Ellemex.Framework.MediaLibrary
                         hasThumbnailExtracted = true;
                     }
 
-                    // Reached even when neither size was copied, so files without old thumbnails
-                    // are still marked.
-                    currentFileEntity.IsThumbnailMoved = true;
+                    // Marked only when the new store now holds the large thumbnail, so a file
+                    // without a thumbnail in either store keeps its state and is extracted.
+                    currentFileEntity.IsThumbnailMoved = newThumbnailProvider.IsThumbnailExisting(mediaPath, ThumbnailSize.LargeDefault, currentFile.FileModificationTime);
                 }
                 catch (Exception e)
                 {
@@ -215,7 +215,7 @@ namespace Ellemex.Framework.MediaLibrary
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         private bool TransferThumbnail(IMediaPath filePath, MediaObjectId mid, ThumbnailSize tnSize, DateTime lastModificationTime) {
             // Returns true only when a thumbnail was read from the old store and handed to the new
-            // one, even if the put itself threw and was traced.
+            // one; a put that throws is traced and thrown on, so the file counts as failed.
             if (newThumbnailProvider.IsThumbnailExisting(filePath, tnSize, lastModificationTime))
             {
                 return false;
@@ -237,6 +237,10 @@ namespace Ellemex.Framework.MediaLibrary
                 }
                 catch (Exception e) {
                     MHStackTrace.Instance.Trace(e);
+                    throw;
+                }
+                finally {
+                    stream.Dispose();
                 }
                 return true;
             }

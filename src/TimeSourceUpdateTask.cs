@@ -63,6 +63,7 @@ namespace Ellemex.Framework.MediaLibrary {
                 // in case the TimeSource has not yet been set
                 var mediaObjectIds = new List<MediaObjectId>();
                 var files = new List<File>();
+                var chunkStartKey = startKey;
                 libraryAdapter.Invoke(mediaLibrary =>
                 {
 
@@ -105,8 +106,9 @@ namespace Ellemex.Framework.MediaLibrary {
 
 				if (!mediaObjectIds.Any())
 				{
-					// False ends the task once no ids are left to look up.
-					return false;
+					// False ends the task once no files are left; a chunk whose ids all failed
+					// moves on to the next one.
+					return startKey != chunkStartKey;
 				}
 				//Get the corresponding MediaMetadata
 				var objectMds = libraryAdapter.GlobalMetadataProvider.GetManyMetadata(mediaObjectIds,

@@ -111,10 +111,12 @@ namespace Ellemex.Framework.MediaLibrary
                 library.SaveNotReport();
 
                 var task = new WriteBackMetadataTask(library, files.Values, true);
-                // for immediate execution for editing mode, we use sub method to shorten execution time.
-                task.QueryTagKeys();
-                task.QueryTags();
-                task.StoreTags();
+                // for immediate execution for editing mode, we run the sub steps here until none is
+                // left (QueryTags fetches one run of tag keys per call) to shorten execution time.
+                while (task.activeSubTask != null)
+                {
+                    task.activeSubTask();
+                }
                 library.SaveNotReport();
             }
         }
@@ -410,9 +412,9 @@ namespace Ellemex.Framework.MediaLibrary
             try
             {
                 MediaObjectId objectId = null;
-                // oldFileTime is never assigned after this line, so the comparison after the
-                // Invoke below compares against DateTime.MinValue.
-                DateTime oldFileTime = DateTime.MinValue;
+                // Takes the file's write time after storing, so the thumbnails are put again under
+                // it when storing changed it.
+                DateTime oldFileTime = fileModificationTime;
                 IEnumerable<KeyValuePair<ThumbnailSize, Stream>> thumbnails = null;
                 mediaLibrary.Invoke(() =>
                 {
@@ -493,6 +495,7 @@ namespace Ellemex.Framework.MediaLibrary
 
                             var fileInfo = new FileInfo(uri.LocalPath);
                             fileSize = fileInfo.Length;
+                            oldFileTime = fileInfo.LastWriteTimeUtc;
                         }
                     }
                     catch (Exception metaEx)
@@ -521,6 +524,10 @@ namespace Ellemex.Framework.MediaLibrary
                     {
                         UpdateThumbnails(objectId, oldFileTime, thumbnails);
                     }
+                }
+                foreach (var thumbnail in thumbnails)
+                {
+                    thumbnail.Value.Dispose();
                 }
             }
             catch (Exception e)  // do not cancel task

@@ -143,6 +143,19 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             {
                 adapter.Close();
             }
+
+            // A library without a file scanner has no scanner settings: it seeds only its folders.
+            adapter = new TestAdapter(libraryFolder, LibraryFeatures.FolderManagement | LibraryFeatures.SynchronizableFolders | LibraryFeatures.SynchronizableFileScannerSettings);
+            try
+            {
+                TestHost.Run(adapter, library => Assert.Equal(1, library.IndexedFolders.Count));
+                Assert.Equal(new[] { Id(adapter, root) }, adapter.Shared.FolderIds);
+                Assert.False(adapter.Shared.IncludeWindowsLibrary);
+            }
+            finally
+            {
+                adapter.Close();
+            }
         }
     }
 }

@@ -88,6 +88,39 @@ namespace Ellemex.Framework.MediaLibrary.Tests
         }
 
         [Fact]
+        public void ASaveThatThrowsKeepsTheIndexesSoTheNextSyncReplaysTheChanges()
+        {
+            var media = TestHost.NewFolder();
+            var a = TestHost.NewFile(media, "a.jpg");
+            var c = TestHost.NewFile(media, "c.jpg");
+            var adapter = new TestAdapter(TestHost.NewFolder(), Features);
+            // A host's handler that fails makes the library's Save throw.
+            EventHandler<MediaLibraryFilesChangedEventArgs> failing = (s, e) => { throw new InvalidOperationException("host"); };
+            Func<long[]> indexes = () => adapter.Invoke(library => new[] { library.ReadConfigurationValue("Gmds.PathMapperLastUpdate.Index", -2L), library.ReadConfigurationValue("Gmds.MetadataLastUpdate.Index", -2L) });
+            try
+            {
+                adapter.Invoke(library => library.AddFiles(new[] { new TestMediaItem(a), new TestMediaItem(c) }).ToList());
+                Synchronize(adapter);
+                var before = indexes();
+                var b = System.IO.Path.Combine(media, "b.jpg");
+                System.IO.File.Move(a, b);
+                adapter.Paths.Move(a, b);
+                MetadataTests.Store(adapter, c, new Props { { PredefinedPropertyKey.GeneralTitle, "New" } });
+
+                adapter.FilesChanged += failing;
+                Synchronize(adapter);
+                Assert.Equal(before, indexes());
+                adapter.FilesChanged -= failing;
+                Synchronize(adapter);
+                Assert.Equal(new[] { before[0] + 1, adapter.Metadata.LastChangeMetadataIndex }, indexes());
+            }
+            finally
+            {
+                adapter.Close();
+            }
+        }
+
+        [Fact]
         public void OtherInstancesStartHoldBackAndBlockThroughIpc()
         {
             var folder = TestHost.NewFolder();

@@ -95,18 +95,18 @@ namespace Ellemex.Framework.MediaLibrary.Tests
     /// </summary>
     public sealed class TestAdapter : LibraryAdapter
     {
-        public TestAdapter(string folder, LibraryFeatures features, string prefix = "test")
-            : this(folder, features, prefix, new ObjectIdPathMapper(), new SharedIndexedFolderSettings())
+        public TestAdapter(string folder, LibraryFeatures features, string prefix = "test", IGlobalStreamThumbnailProvider thumbnails = null)
+            : this(folder, features, prefix, new ObjectIdPathMapper(), new SharedIndexedFolderSettings(), thumbnails)
         {
         }
 
-        private TestAdapter(string folder, LibraryFeatures features, string prefix, ObjectIdPathMapper paths, SharedIndexedFolderSettings shared)
-            : this(folder, features, prefix, paths, new GlobalMetadataService(paths), shared)
+        private TestAdapter(string folder, LibraryFeatures features, string prefix, ObjectIdPathMapper paths, SharedIndexedFolderSettings shared, IGlobalStreamThumbnailProvider thumbnails)
+            : this(folder, features, prefix, paths, new GlobalMetadataService(paths), shared, thumbnails ?? new ThumbnailStore(paths))
         {
         }
 
-        private TestAdapter(string folder, LibraryFeatures features, string prefix, ObjectIdPathMapper paths, GlobalMetadataService metadata, SharedIndexedFolderSettings shared)
-            : base(prefix, false, features, new SimpleIpc(folder), metadata, new ThumbnailStore(paths), paths, shared)
+        private TestAdapter(string folder, LibraryFeatures features, string prefix, ObjectIdPathMapper paths, GlobalMetadataService metadata, SharedIndexedFolderSettings shared, IGlobalStreamThumbnailProvider thumbnails)
+            : base(prefix, false, features, new SimpleIpc(folder), metadata, thumbnails, paths, shared)
         {
             GC.KeepAlive(TestHost.Application);
             LibraryFolder = folder;

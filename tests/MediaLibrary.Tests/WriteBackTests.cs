@@ -49,9 +49,10 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             music.Latitude = -1.5;
             music.Longitude = 2.25;
             picture.Title = "Pic";
-            // Tagging the picture first gives a tag the music file's key, stored before the music file's own entry.
+            // Tagging the picture first gives a tag the music file's key, stored before the music file's own entry,
+            // and leaves a gap between the music file's tag keys (sea, then rock).
             Tag.UpdateOneFileTag(library, picture, new[] { "sea", "sky" }, TagTypeValue.UserTag, StartWriteBack.No);
-            Tag.UpdateOneFileTag(library, music, new[] { "rock" }, TagTypeValue.UserTag, StartWriteBack.No);
+            Tag.UpdateOneFileTag(library, music, new[] { "rock", "sea" }, TagTypeValue.UserTag, StartWriteBack.No);
             music.IsMetadataNeededWriteBack = true;
             picture.IsMetadataNeededWriteBack = true;
         }
@@ -61,7 +62,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             var stored = Stored(adapter, music);
             Assert.Equal("Song", Value(stored, PredefinedPropertyKey.TITLE));
             Assert.Equal(4.0, Value(stored, PredefinedPropertyKey.RATING));
-            Assert.Equal("rock", Value(stored, PredefinedPropertyKey.General_Tags));
+            Assert.Equal("sea; rock", Value(stored, PredefinedPropertyKey.General_Tags));
             Assert.Equal("S", Value(stored, PredefinedPropertyKey.GPS_LatitudeRef));
             Assert.Equal(1.5, Value(stored, PredefinedPropertyKey.GPS_Latitude));
             Assert.Equal("E", Value(stored, PredefinedPropertyKey.GPS_LongitudeRef));
@@ -212,6 +213,18 @@ namespace Ellemex.Framework.MediaLibrary.Tests
                 // The rows in the database hold neither flag either.
                 Assert.All(adapter.Invoke(library => library.Entities.ExecuteStoreQuery<long>("SELECT State FROM File").ToList()),
                     state => Assert.Equal(0, state & (long)(FileStates.MetadataNeedWriteBack | FileStates.MetadataWritingBack)));
+
+                // A file on a disconnected drive is left for later.
+                TestHost.Run(adapter, library =>
+                {
+                    var file = library.Entities.File.Single(f => f.Extension == ".jpg");
+                    file.Folder.Drive.IsConnected = false;
+                    file.Title = "Later";
+                    file.IsMetadataNeededWriteBack = true;
+                    library.Save();
+                    WriteBackMetadataTask.StartTaskImmediately(library, file);
+                });
+                Assert.Equal("Pic", Value(Stored(adapter, picture), PredefinedPropertyKey.TITLE));
             }
             finally
             {
@@ -257,14 +270,35 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             }
         }
     
+        /// <summary>A thumbnail store that fails to keep what it is given.</summary>
+        sealed class FailingThumbnailStore : IGlobalStreamThumbnailProvider
+        {
+            public bool IsThumbnailExisting(IMediaPath path, ThumbnailSize size, DateTime fileModificationTime)
+            {
+                return false;
+            }
+
+            public System.IO.Stream GetThumbnailStream(ThumbnailQuery query)
+            {
+                return null;
+            }
+
+            public void PutThumbnail(MediaObjectId objectId, ThumbnailSize size, DateTime fileModificationTime, System.IO.Stream thumbnail)
+            {
+                throw new System.IO.IOException("disk full");
+            }
+        }
+
         [Fact]
         public void ThumbnailUpgradeCopiesTheOldThumbnailsOnce()
         {
-            var path = TestHost.NewFile(TestHost.NewFolder(), "p.jpg");
+            var media = TestHost.NewFolder();
+            var path = TestHost.NewFile(media, "p.jpg");
             var adapter = new TestAdapter(TestHost.NewFolder(), Features);
             try
             {
-                var time = adapter.Invoke(library => library.AddFiles(new[] { new TestMediaItem(path) }).Single().FileModificationTime);
+                // q.jpg has a thumbnail in neither store.
+                var time = adapter.Invoke(library => library.AddFiles(new[] { new TestMediaItem(path), new TestMediaItem(TestHost.NewFile(media, "q.jpg")) }).Single(f => f.FileName == "p").FileModificationTime);
                 var id = adapter.Paths.GetObjectId(new MediaPath(new Uri(path)));
                 var old = new Ellemex.Stubs.Services.FileThumbnailStore(TestHost.NewFolder(), adapter.Paths);
                 old.PutThumbnail(id, ThumbnailSize.LargeDefault, time, new byte[] { 1, 2 });
@@ -273,12 +307,32 @@ namespace Ellemex.Framework.MediaLibrary.Tests
 
                 var task = adapter.SmmThumbnailUpgrade(old);
                 WaitFor(() => task.IsCompleted);
+                // The old thumbnail files are closed again.
+                new System.IO.FileStream(old.GetThumbnail(id, ThumbnailSize.LargeDefault, time).FindUri().LocalPath, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None).Dispose();
                 var stream = adapter.GlobalThumbnailProvider.GetThumbnailStream(new ThumbnailQuery(id, time, ThumbnailSize.LargeDefault, GmdsUpdate.Allow, ThumbnailExtraction.Extract));
                 Assert.Equal(2, stream.Length);
                 Assert.True(adapter.GlobalThumbnailProvider.IsThumbnailExisting(new MediaPath(new Uri(path)), ThumbnailSize.Medium, time));
-                Assert.Equal(ThumbnailState.HasThumbnailInSmm, adapter.Invoke(library => library.Entities.File.Single().ThumbnailState));
+                Assert.Equal(new[] { ThumbnailState.HasThumbnailInSmm, ThumbnailState.ExtractAsynchronously },
+                    adapter.Invoke(library => library.Entities.File.OrderBy(f => f.FileName).ToList().Select(f => f.ThumbnailState).ToArray()));
                 Assert.Equal("1", adapter.Invoke(library => Configuration.GetConfiguration(library.Entities, "ThumbnailProvider Version").Value));
                 Assert.Null(adapter.SmmThumbnailUpgrade(old));
+            }
+            finally
+            {
+                adapter.Close();
+            }
+
+            // A new store that fails to keep the thumbnail: the file is not marked and the upgrade is not recorded.
+            adapter = new TestAdapter(TestHost.NewFolder(), Features, thumbnails: new FailingThumbnailStore());
+            try
+            {
+                var time = adapter.Invoke(library => library.AddFiles(new[] { new TestMediaItem(path) }).Single().FileModificationTime);
+                var old = new Ellemex.Stubs.Services.FileThumbnailStore(TestHost.NewFolder(), adapter.Paths);
+                old.PutThumbnail(adapter.Paths.GetObjectId(new MediaPath(new Uri(path))), ThumbnailSize.LargeDefault, time, new byte[] { 1, 2 });
+                var task = adapter.SmmThumbnailUpgrade(old);
+                WaitFor(() => task.IsCompleted);
+                Assert.Equal(ThumbnailState.ExtractAsynchronously, adapter.Invoke(library => library.Entities.File.Single().ThumbnailState));
+                Assert.Null(adapter.Invoke(library => Configuration.GetConfiguration(library.Entities, "ThumbnailProvider Version")));
             }
             finally
             {
