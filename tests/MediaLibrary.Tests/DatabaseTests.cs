@@ -45,7 +45,8 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             }
 
             // The global metadata provider is optional: a library loads without one.
-            adapter = new TestAdapter(folder, LibraryFeatures.FileScanner, "test", new ObjectIdPathMapper(), null, new SharedIndexedFolderSettings());
+            var paths = new ObjectIdPathMapper();
+            adapter = new TestAdapter(folder, LibraryFeatures.FileScanner, "test", paths, null, new SharedIndexedFolderSettings(), new ThumbnailStore(paths));
             try
             {
                 Assert.True(adapter.Invoke(library => library.Entities.Configuration.Any()));
