@@ -205,7 +205,7 @@ namespace Ellemex.Framework.MediaLibrary.Tests
             try
             {
                 Assert.True(adapter.IsLibraryAvailable);
-                Assert.True(adapter.Invoke(library => library.Entities.Configuration.Any()));
+                Assert.Equal(0, adapter.Invoke(library => library.Entities.File.Count()));
                 TestHost.Application.Dispatcher.Invoke(() => { });
                 Assert.Equal(new object[] { adapter }, resets);
                 Assert.Equal("no database", System.IO.File.ReadAllText(Path.Combine(folder, "test.1.bk")));
